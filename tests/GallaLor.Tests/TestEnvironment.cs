@@ -1,0 +1,24 @@
+using System.Runtime.CompilerServices;
+
+namespace GallaLor.Tests;
+
+// Every test run gets its own settings database: ProgramConfig.DatabaseFilePath lies under
+// ApplicationData, which on Linux is $XDG_CONFIG_HOME.
+internal static class TestEnvironment
+{
+    public static readonly string Root = Path.Combine(Path.GetTempPath(), "gallalor-tests-" + Guid.NewGuid().ToString("N"));
+
+    [ModuleInitializer]
+    internal static void Initialize()
+    {
+        Directory.CreateDirectory(Root);
+        Environment.SetEnvironmentVariable("XDG_CONFIG_HOME", Root);
+    }
+
+    public static string NewFolder()
+    {
+        var folder = Path.Combine(Root, Guid.NewGuid().ToString("N"));
+        Directory.CreateDirectory(folder);
+        return folder;
+    }
+}
