@@ -1,5 +1,8 @@
 using System.Text.Json;
 using Microsoft.Data.Sqlite;
+using Microsoft.Extensions.Logging;
+using PendingTelemetryJob = GallaLor.GallaLorStorage.PendingTelemetryRecord;
+using PendingUploadJob = GallaLor.GallaLorStorage.PendingUploadRecord;
 
 namespace GallaLor.SyncService;
 
@@ -345,7 +348,6 @@ public sealed class GallaLorQueueDatabase
                 """
                 UPDATE RunSheets
                 SET
-                    UploadStatus = 'failed',
                     UploadError = $UploadError
                 WHERE Id = $RunSheetId;
                 """;

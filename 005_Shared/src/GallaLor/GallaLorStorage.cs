@@ -465,9 +465,7 @@ public static class GallaLorStorage
     {
         Initialize();
 
-        using var request = BuildAuthorizedRequest(HttpMethod.Get, ProgramConfig.PingEndpointUrl);
-        using var response = await HttpClient.SendAsync(request);
-        return response.IsSuccessStatusCode;
+        return await HasInternetAccessAsync();
     }
 
     public static async Task RecordTelemetryAsync(
@@ -1129,7 +1127,7 @@ public static class GallaLorStorage
     {
         try
         {
-            using var request = BuildAuthorizedRequest(HttpMethod.Get, ProgramConfig.PingEndpointUrl);
+            using var request = BuildAuthorizedRequest(HttpMethod.Get, GetSetting("PingEndpointUrl", ProgramConfig.PingEndpointUrl));
             using var response = await HttpClient.SendAsync(request);
 
             return response.IsSuccessStatusCode;
@@ -1140,7 +1138,7 @@ public static class GallaLorStorage
         }
     }
 
-    private static async Task<bool> PostUploadToServerAsync(string payloadJson)
+    public static async Task<bool> PostUploadToServerAsync(string payloadJson)
     {
         if (!TelemetryTransmissionEnabled)
         {
@@ -1148,7 +1146,7 @@ public static class GallaLorStorage
             return false;
         }
 
-        using var request = BuildAuthorizedRequest(HttpMethod.Post, ProgramConfig.UploadEndpointUrl);
+        using var request = BuildAuthorizedRequest(HttpMethod.Post, GetSetting("UploadEndpointUrl", ProgramConfig.UploadEndpointUrl));
         request.Content = new StringContent(
             payloadJson,
             Encoding.UTF8,
@@ -1161,7 +1159,7 @@ public static class GallaLorStorage
         return ValidateSuccessResponse(response, responseBody, "Upload");
     }
 
-    private static async Task<bool> PostTelemetryToServerAsync(string payloadJson)
+    public static async Task<bool> PostTelemetryToServerAsync(string payloadJson)
     {
         if (!TelemetryTransmissionEnabled)
         {
@@ -1169,7 +1167,7 @@ public static class GallaLorStorage
             return false;
         }
 
-        using var request = BuildAuthorizedRequest(HttpMethod.Post, ProgramConfig.TelemetryEndpointUrl);
+        using var request = BuildAuthorizedRequest(HttpMethod.Post, GetSetting("TelemetryEndpointUrl", ProgramConfig.TelemetryEndpointUrl));
         request.Content = new StringContent(
             payloadJson,
             Encoding.UTF8,
@@ -1707,14 +1705,14 @@ public static class GallaLorStorage
         {
         }
     }
-    private sealed class PendingUploadRecord
+    public sealed class PendingUploadRecord
     {
         public long Id { get; set; }
         public long RunSheetId { get; set; }
         public int AttemptCount { get; set; }
     }
 
-    private sealed class PendingTelemetryRecord
+    public sealed class PendingTelemetryRecord
     {
         public long Id { get; set; }
         public string PayloadJson { get; set; } = string.Empty;
