@@ -52,7 +52,7 @@ internal sealed partial class GalvatraHistoricDeedFormExtractor : IDisposable
         List<ManuscriptRow> localizedRows = [];
 
         using (GalvatraPerformanceTrace.Measure(detailFolder, pageNumber, "historic-acreage-localized-detect"))
-        using (SKBitmap localizedSource = Crop(source, searchBounds, top: 0))
+        using (SKBitmap localizedSource = Crop(source, searchBounds, 0))
         using (SKBitmap? boundedInput = CreateBoundedDetectorInput(localizedSource, maxSide: 1_800))
         {
             SKBitmap detectorInput = boundedInput ?? localizedSource;
@@ -146,7 +146,7 @@ internal sealed partial class GalvatraHistoricDeedFormExtractor : IDisposable
         for (int index = 0; index < localizedRows.Count; index++)
         {
             ManuscriptRow current = localizedRows[index];
-            bool containsAcreToken = HasLocalizedAcreWord(current.Text);
+            bool containsAcreToken = ContainsLocalizedAcreToken(current.Text);
             bool containsTract = ContainsLocalizedTractToken(current.Text);
 
             if (containsAcreToken ||
@@ -204,7 +204,7 @@ internal sealed partial class GalvatraHistoricDeedFormExtractor : IDisposable
         using (GalvatraPerformanceTrace.Measure(detailFolder, pageNumber, "historic-acreage-v6"))
         foreach (var (row, wrapped) in candidates)
         {
-            bool acreageContext = HasLocalizedAcreWord(row.Text) || ContainsLocalizedTractToken(row.Text);
+            bool acreageContext = ContainsLocalizedAcreToken(row.Text) || ContainsLocalizedTractToken(row.Text);
             bool requestedDecimal = TryParseLocalizedAcreage(
                 row.Text,
                 acreageContext,

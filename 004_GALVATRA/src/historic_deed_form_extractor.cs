@@ -1,7 +1,6 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
-using System.Windows.Forms;
 using RapidOcrNet;
 using TesseractOCR;
 using TesseractOCR.Enums;
@@ -28,7 +27,7 @@ namespace GallaLor.functions
                 .Select(m => new
                 {
                     Mention = m,
-                    ExactSurnamePhysicalRows = CountPhysicalRows(mentions
+                    ExactSurnamePhysicalRows = CountMentionLines(mentions
                         .Where(o => o.Variant >= 10000 && o.Y >= sourceHeight * 0.55 && o.Y <= sourceHeight * 0.92)
                         .Where(o => o.First.Length >= 4 && o.Last.Length >= 4)
                         .Where(o => Distance(o.Last, m.Last) <= 1))
@@ -40,7 +39,7 @@ namespace GallaLor.functions
             {
                 var seed = candidate.Mention;
                 if (candidate.ExactSurnamePhysicalRows < 2) continue;
-                var exactRows = GroupPhysicalRows(mentions
+                var exactRows = GroupMentionLines(mentions
                     .Where(o => o.Variant >= 10000 && Distance(o.Last, seed.Last) <= 1)
                     .Where(o => o.Y >= sourceHeight * 0.55 && o.Y <= sourceHeight * 0.92)
                     .Where(o => o.First.Length == seed.First.Length)
@@ -92,7 +91,7 @@ namespace GallaLor.functions
                     .Where(m => Distance(m.First, consensusFirst) <= 1)
                     .ToList();
                 if (consensusRows.Count < 3) continue;
-                var mediumRows = CountPhysicalRows(consensusRows.Where(m => Distance(m.First, consensusFirst) == 0));
+                var mediumRows = CountMentionLines(consensusRows.Where(m => Distance(m.First, consensusFirst) == 0));
                 if (mediumRows < 2) continue;
                 var totalScore = consensusRows.Sum(m => Distance(m.First, consensusFirst) + Distance(m.Last, seed.Last));
                 var acceptedHeadTop = consensusRows

@@ -13,6 +13,7 @@ internal static class TestEnvironment
     {
         Directory.CreateDirectory(Root);
         Environment.SetEnvironmentVariable("XDG_CONFIG_HOME", Root);
+        Environment.SetEnvironmentVariable("GALLALOR_GALVATRA_MODEL_ROOT", Path.Combine(Root, "models"));
         // No test reaches the product's own hosts: until a test starts the portal stand-in, the endpoints point at a closed loopback port.
         PortalStandIn.PointSettingsAt("http://127.0.0.1:9");
     }

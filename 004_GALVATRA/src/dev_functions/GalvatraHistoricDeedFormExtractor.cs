@@ -5,8 +5,6 @@ namespace GallaLor.functions;
 
 internal sealed partial class GalvatraHistoricDeedFormExtractor : IDisposable
 {
-    private GalvatraHistoricV6Recognizer? _historicV6Recognizer;
-
     private bool HistoricModelCorroboratesIdentitySurname(
         SKBitmap source,
         Rect rect,
@@ -22,7 +20,7 @@ internal sealed partial class GalvatraHistoricDeedFormExtractor : IDisposable
 
         try
         {
-            using var crop = CropIdentityRegion(source, rect);
+            using var crop = Crop(source, rect, 0);
             var historic = _historicV6Recognizer.RecognizeExactWithAlternatives(
                 crop,
                 0,
@@ -92,14 +90,14 @@ internal sealed partial class GalvatraHistoricDeedFormExtractor : IDisposable
 
         var cropRects = new[]
         {
-            BuildWarrantyIdentityRect(
+            RelativeToAnchorRect(
                 source,
                 warrant,
                 0.1906,
                 -0.0032,
                 0.1513,
                 0.0225),
-            BuildWarrantyIdentityRect(
+            RelativeToAnchorRect(
                 source,
                 warrant,
                 0.197,
@@ -255,8 +253,8 @@ internal sealed partial class GalvatraHistoricDeedFormExtractor : IDisposable
         }
         var identity = $"{firsts[0].Value}. {seconds[0].Value}. {surname}";
 
-        identity = NormalizeIdentity(identity);
-        if (!LooksLikeResolvedIdentity(identity))
+        identity = NormalizeTextIdentity(identity);
+        if (!LooksSupportedParty(identity))
         {
             return false;
         }
@@ -307,8 +305,8 @@ internal sealed partial class GalvatraHistoricDeedFormExtractor : IDisposable
         {
             return false;
         }
-        var identity = NormalizeIdentity($"{first}. {second}. {surname}");
-        if (!LooksLikeResolvedIdentity(identity))
+        var identity = NormalizeTextIdentity($"{first}. {second}. {surname}");
+        if (!LooksSupportedParty(identity))
         {
             return false;
         }
@@ -403,7 +401,7 @@ internal sealed partial class GalvatraHistoricDeedFormExtractor : IDisposable
                 0,
                 0.038,
                 0.034);
-            using var crop = CropIdentityRegion(source, rect);
+            using var crop = Crop(source, rect, 0);
             using var scaled = new SKBitmap(
                 crop.Width * 8,
                 crop.Height * 8,

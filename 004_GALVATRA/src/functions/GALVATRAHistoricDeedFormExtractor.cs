@@ -69,7 +69,7 @@ internal sealed partial class GalvatraHistoricDeedFormExtractor : IDisposable
                                   row.Y <= source.Height * 0.9 &&
                                   LooksLikeShortIdentityReading(row.Text));
                 var aggregate = areaSample
-                    ? _historicV6Recognizer.RecognizeWithAlternatives(source, row.X, row.Y, row.Width, row.Height, maxCandidates: 6)
+                    ? _historicV6Recognizer.RecognizeWithAlternatives(source, row.X, row.Y, row.Width, row.Height, maxAlternatives: 6)
                     : new HistoricV6Result(_historicV6Recognizer.Recognize(source, row.X, row.Y, row.Width, row.Height), Array.Empty<HistoricV6Alternative>());
                 var reading = aggregate.Reading;
                 if (reading.Confidence < 0.42 || string.IsNullOrWhiteSpace(reading.Text) || Regex.IsMatch(reading.Text, @"(?i)CamScanner"))
@@ -176,7 +176,7 @@ internal sealed partial class GalvatraHistoricDeedFormExtractor : IDisposable
                 var topBound = Math.Max(0, anchor.Y - up);
                 var rightBound = Math.Min(source.Width, anchor.X + anchor.Width + right);
                 var bottomBound = Math.Min(source.Height, anchor.Y + anchor.Height);
-                var aggregate = _historicV6Recognizer.RecognizeWithAlternatives(source, leftBound, topBound, rightBound - leftBound, bottomBound - topBound, maxCandidates: 6);
+                var aggregate = _historicV6Recognizer.RecognizeWithAlternatives(source, leftBound, topBound, rightBound - leftBound, bottomBound - topBound, maxAlternatives: 6);
                 var reading = aggregate.Reading;
                 if (reading.Confidence >= 0.40 && !string.IsNullOrWhiteSpace(reading.Text) && !Regex.IsMatch(reading.Text, @"(?i)CamScanner"))
                 {
@@ -215,14 +215,14 @@ internal sealed partial class GalvatraHistoricDeedFormExtractor : IDisposable
             raw.Where(r => r.Y < source.Height * 0.22)
                 .Where(r => LooksLikeShortIdentityReading(r.Text))
                 .Where(r => manuscriptPartyCueYs.Any(y => Math.Abs(r.Y - y) <= 90))
-                .Where(r => !vs(r))
+                .Where(r => !HasManuscriptTargetToken(r))
                 .GroupBy(r => new { r.Variant, Band = r.Y / 45 })
                 .SelectMany(g => g.OrderByDescending(r => r.Score).Take(2))
                 .OrderByDescending(r => r.Score)
                 .Take(10)
             .Concat(raw.Where(r => r.Y >= source.Height * 0.6 && r.Y <= source.Height * 0.78)
                 .Where(r => LooksLikeShortIdentityReading(r.Text))
-                .Where(r => !vs(r))
+                .Where(r => !HasManuscriptTargetToken(r))
                 .GroupBy(r => new { r.Variant, Band = r.Y / 45 })
                 .SelectMany(g => g.OrderByDescending(r => r.Score).Take(2))
                 .OrderByDescending(r => r.Score)
@@ -276,7 +276,7 @@ internal sealed partial class GalvatraHistoricDeedFormExtractor : IDisposable
                     bottom = tightBottom;
                 }
 
-                var aggregate = _historicV6Recognizer.RecognizeWithAlternatives(source, x, y, right2 - x, bottom - y, maxCandidates: 6);
+                var aggregate = _historicV6Recognizer.RecognizeWithAlternatives(source, x, y, right2 - x, bottom - y, maxAlternatives: 6);
                 var reading = aggregate.Reading;
                 if (reading.Confidence < 0.42 || string.IsNullOrWhiteSpace(reading.Text) || Regex.IsMatch(reading.Text, @"(?i)CamScanner"))
                     continue;
@@ -329,7 +329,7 @@ internal sealed partial class GalvatraHistoricDeedFormExtractor : IDisposable
                 if (rightBound - leftBound < 80 || bottomBound - topBound < 40)
                     continue;
 
-                var aggregate = _historicV6Recognizer.RecognizeWithAlternatives(source, leftBound, topBound, rightBound - leftBound, bottomBound - topBound, maxCandidates: 6);
+                var aggregate = _historicV6Recognizer.RecognizeWithAlternatives(source, leftBound, topBound, rightBound - leftBound, bottomBound - topBound, maxAlternatives: 6);
                 var reading = aggregate.Reading;
                 if (reading.Confidence < 0.40 || string.IsNullOrWhiteSpace(reading.Text) || Regex.IsMatch(reading.Text, @"(?i)CamScanner"))
                     continue;
@@ -337,7 +337,7 @@ internal sealed partial class GalvatraHistoricDeedFormExtractor : IDisposable
 
                 try
                 {
-                    using var tight = Crop(source, new Rect(leftBound, topBound, rightBound - leftBound, bottomBound - topBound), pad: 145);
+                    using var tight = Crop(source, new Rect(leftBound, topBound, rightBound - leftBound, bottomBound - topBound), 145);
                     var tightReading = _historicV6Recognizer.Recognize(tight, 0, 0, tight.Width, tight.Height);
                     if (tightReading.Confidence >= 0.45 &&
                         !string.IsNullOrWhiteSpace(tightReading.Text) &&

@@ -124,11 +124,11 @@ internal sealed partial class GalvatraHistoricDeedFormExtractor : IDisposable
         if (bottom.Count == 0) return null;
 
         var labelDate = bottom
-            .Where(w => Similar(vv(w), "FILED", 2))
+            .Where(w => Similar(NormalizeLabelWord(w), "FILED", 2))
             .Where(filedWord => bottom.Any(record =>
                 record.X > filedWord.X &&
-                vx(filedWord, record) &&
-                vw(record)))
+                OnSameLabelLine(filedWord, record) &&
+                IsRecordLabelWord(record)))
             .OrderBy(w => w.Y)
             .FirstOrDefault();
         if (labelDate is not null)
@@ -143,7 +143,7 @@ internal sealed partial class GalvatraHistoricDeedFormExtractor : IDisposable
         var marker = bottom
             .Where(w =>
             {
-                var value = vv(w);
+                var value = NormalizeLabelWord(w);
                 return value.Length >= 7 && Similar(value, "RECORDED", 2);
             })
             .Where(w => w.X > source.Width * 0.58)
@@ -170,15 +170,15 @@ internal sealed partial class GalvatraHistoricDeedFormExtractor : IDisposable
                 .Where(w => Similar(Regex.Replace(w.Text ?? string.Empty, "[^A-Za-z]", string.Empty), "FILED", 2))
                 .Where(filedWord => bottom.Any(record =>
                     record.X > filedWord.X &&
-                    vz(filedWord, record) &&
-                    vy(record)))
+                    OnSameLabelLine(filedWord, record) &&
+                    IsRecordLabelWord(record)))
                 .OrderBy(w => w.Y)
                 .FirstOrDefault();
             labelDate ??= bottom
-                .Where(vy)
+                .Where(IsRecordLabelWord)
                 .Where(record => bottom.Any(other =>
                     other.X < record.X &&
-                    vz(other, record) &&
+                    OnSameLabelLine(other, record) &&
                     (Similar(other.Text, "FOR", 1) || Similar(Regex.Replace(other.Text ?? string.Empty, "[^A-Za-z]", string.Empty), "FILED", 2))))
                 .OrderBy(w => w.Y)
                 .FirstOrDefault();

@@ -99,7 +99,7 @@ internal sealed partial class GalvatraHistoricDeedFormExtractor : IDisposable
 
                 // Start at the known surname and walk left through
                 // same-row printed identity words.
-                for (var minimumStart = GalvatraRuntimeTuning.LowMemoryMode ? 2 : 3, dx = 1; dx <= minimumStart; dx++)
+                for (int minimumStart = GalvatraRuntimeTuning.LowMemoryMode ? 2 : 3, dx = 1; dx <= minimumStart; dx++)
                 {
                     var start = Math.Max(0, surnameIndex - dx);
                     var cluster = rowMembers.Skip(start).Take(surnameIndex - start + 1).ToList();

@@ -160,7 +160,7 @@ public sealed class PdfOcrInstrumentSegmenter
         return false;
     }
 
-    private static List<int> FindInstrumentStarts(string[] lines)
+    internal static List<int> FindInstrumentStarts(string[] lines)
     {
         var starts = new List<int>();
         for (var index = 0; index < lines.Length; index++)

@@ -20,7 +20,7 @@ internal sealed partial class GalvatraHistoricDeedFormExtractor : IDisposable
         date = default;
 
         var signed = words
-            .Where(w => w.Cx is >= 0.51 and <= 0.62 && w.Cy is >= 0.043 and <= 0.060)
+            .Where(w => (w.X + w.Width / 2.0) / source.Width is >= 0.51 and <= 0.62 && (w.Y + w.Height / 2.0) / source.Height is >= 0.043 and <= 0.060)
             .Where(w => Similar(w.Text, "SIGNED", 2))
             .OrderBy(w => w.Y)
             .FirstOrDefault();
@@ -46,7 +46,7 @@ internal sealed partial class GalvatraHistoricDeedFormExtractor : IDisposable
             try
             {
                 var band = bands[bi];
-                using var crop = Crop(source, band);
+                using var crop = Crop(source, band, 0);
                 var result = _historicDateRecognizer.RecognizeExactWithAlternatives(crop, 0, 0, crop.Width, crop.Height, GalvatraRuntimeTuning.LowMemoryMode ? 0 : 10);
                 var candidates = new List<string> { result.Reading.Text };
                 candidates.AddRange(result.Alternatives.Take(9).Select(a => a.Text));
@@ -109,7 +109,7 @@ internal sealed partial class GalvatraHistoricDeedFormExtractor : IDisposable
         {
             try
             {
-                using var rawDayCrop = CropIdentityRegion(source, dayBands[dayBandIndex], 195);
+                using var rawDayCrop = Crop(source, dayBands[dayBandIndex], 195);
                 using var dayCrop = ResizeExecutionEvidence(rawDayCrop, 4000);
                 var temp = Path.Combine(detailFolder, $"page-{pageNumber:000}-galvatra-historic-execution-day-model-{dayBandIndex + 1:00}.png");
                 Save(dayCrop, temp); var text = Recognize(eng, temp, TesseractOCR.Enums.PageSegMode.RawLine);
@@ -124,7 +124,7 @@ internal sealed partial class GalvatraHistoricDeedFormExtractor : IDisposable
         try
         {
             var yearBand = Rect.From(source, 0.34835, 0.0325, 0.324, 0.0287);
-            using var rawYearCrop = CropIdentityRegion(source, yearBand, 195);
+            using var rawYearCrop = Crop(source, yearBand, 195);
             using var yearCrop = ResizeExecutionEvidence(rawYearCrop, 4000);
             var yearPath = Path.Combine(detailFolder, $"page-{pageNumber:000}-galvatra-historic-execution-year-model.png");
             Save(yearCrop, yearPath); var yearText = Recognize(eng, yearPath, TesseractOCR.Enums.PageSegMode.SparseText);

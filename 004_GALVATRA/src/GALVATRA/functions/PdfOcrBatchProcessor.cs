@@ -1,6 +1,5 @@
 using System.Diagnostics;
 using System.Text.Json;
-using System.Windows.Forms;
 using GallaLor.ocr;
 
 namespace GallaLor.functions;
@@ -199,7 +198,7 @@ public sealed class PdfOcrBatchProcessor
             IsBackground = true
         };
 
-        thread.SetApartmentState(ApartmentState.STA);
+        thread.TrySetApartmentState(ApartmentState.STA);
         thread.Start();
         return tcs.Task;
     }

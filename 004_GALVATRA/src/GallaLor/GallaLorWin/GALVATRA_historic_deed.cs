@@ -64,7 +64,7 @@ namespace GallaLor.functions
                     double scaleX = (double)source.Width / Math.Max(1, first.Width);
                     double scaleY = (double)source.Height / Math.Max(1, first.Height);
                     int sideLen = Math.Max(first.Width, first.Height) + 32;
-                    ReadManuscriptDetectorInput(first, 0, 0, 1800, sideLen, scaleX, scaleY, rows);
+                    DetectLocalizedRows(first, 0, 0, 1800, sideLen, source, rows, scaleX, scaleY);
                 }
                 catch
                 {
@@ -102,7 +102,7 @@ namespace GallaLor.functions
                             int sideLen = Math.Max(crop.Width, crop.Height) + 32;
                             try
                             {
-                                ReadManuscriptDetectorInput(crop, x, y, scale.SideLen, sideLen, 1d, 1d, rows);
+                                DetectLocalizedRows(crop, x, y, scale.SideLen, sideLen, source, rows);
                             }
                             catch
                             {
@@ -132,7 +132,7 @@ namespace GallaLor.functions
             {
                 try
                 {
-                    ReadManuscriptDetectorInput(source, 0, 0, detectorSideLen, detectorSideLen, 1d, 1d, rows);
+                    DetectLocalizedRows(source, 0, 0, detectorSideLen, detectorSideLen, source, rows);
                 }
                 catch
                 {

@@ -8,6 +8,7 @@ using System.Linq;
 using System.Text.RegularExpressions;
 using TesseractOCR;
 using TesseractOCR.Enums;
+using Pix = TesseractOCR.Pix;
 
 namespace GallaLor.functions;
 

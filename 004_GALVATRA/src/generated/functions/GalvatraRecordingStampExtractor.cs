@@ -898,7 +898,7 @@ namespace GallaLor.functions
             }
 
             _localizedOcr = new RapidOcrNet.RapidOcr();
-            _localizedOcr.InitModels(detection, angle, recognition, dictionary, ompNum: 0);
+            _localizedOcr.InitModels(detection, angle, recognition, dictionary, numThread: 0);
             return _localizedOcr;
         }
 

@@ -2,5 +2,5 @@ namespace GallaLor.functions;
 
 internal sealed partial class GalvatraHistoricDeedFormExtractor
 {
-    private sealed record PartyCandidate(string Value, string Engine, int Variant, string Occurrence);
+    private sealed record Reading(string Text, string Engine, int Variant, string Occurrence);
 }

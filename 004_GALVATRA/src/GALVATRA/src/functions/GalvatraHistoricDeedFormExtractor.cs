@@ -15,7 +15,7 @@ internal sealed partial class GalvatraHistoricDeedFormExtractor : IDisposable
             return false;
 
         var candidates = words
-            .Where(w => SimilarWord(w, "GRANT", 2) || SimilarWord(w, "SELL", 1))
+            .Where(w => Similar(w.Text, "GRANT", 2) || Similar(w.Text, "SELL", 1))
             .OrderBy(w => w.Y)
             .ToList();
         WordBox? probe = null;
@@ -24,8 +24,8 @@ internal sealed partial class GalvatraHistoricDeedFormExtractor : IDisposable
         {
             var nearby = words
                 .Where(w => w.X > candidate.X
-                    && SimilarWord(w, "CONVEY", 2)
-                    && SameLine(candidate, w))
+                    && Similar(w.Text, "CONVEY", 2)
+                    && OnSameLabelLine(candidate, w))
                 .OrderBy(w => w.X)
                 .FirstOrDefault();
             if (nearby is null)
@@ -39,22 +39,22 @@ internal sealed partial class GalvatraHistoricDeedFormExtractor : IDisposable
             return false;
 
         var hasPremises = words.Any(w => w.Y > convey.Y
-            && SimilarWord(w, "PREMISES", 2));
+            && Similar(w.Text, "PREMISES", 2));
         var hasRights = words.Any(w => w.Y > convey.Y
-            && SimilarWord(w, "RIGHTS", 2));
+            && Similar(w.Text, "RIGHTS", 2));
         var hasAppurtenances = words.Any(w => w.Y > convey.Y
-            && SimilarWord(w, "APPURTENANCES", 3));
+            && Similar(w.Text, "APPURTENANCES", 3));
         if (new[] { hasPremises, hasRights, hasAppurtenances }.Count(value => value) < 2)
             return false;
 
         var hasHeirs = words.Any(w => w.Y > convey.Y
-            && SimilarWord(w, "HEIRS", 2));
+            && Similar(w.Text, "HEIRS", 2));
         var hasAssigns = words.Any(w => w.Y > convey.Y
-            && SimilarWord(w, "ASSIGNS", 2));
+            && Similar(w.Text, "ASSIGNS", 2));
         var hasForever = words.Any(w => w.Y > convey.Y
-            && SimilarWord(w, "FOREVER", 2));
+            && Similar(w.Text, "FOREVER", 2));
         var hasDefend = words.Any(w => w.Y > convey.Y
-            && SimilarWord(w, "DEFEND", 2));
+            && Similar(w.Text, "DEFEND", 2));
         if (new[] { hasHeirs, hasAssigns, hasForever, hasDefend }.Count(value => value) < 2)
             return false;
 
@@ -120,20 +120,20 @@ internal sealed partial class GalvatraHistoricDeedFormExtractor : IDisposable
     {
         grantor = ResolvePairedIdentity(
             source,
-            RelativeRect(source, 0.1049, 0.134, 0.2017, 0.0399),
-            RelativeRect(source, 0.121, 0.1425, 0.1856, 0.0356));
+            Rect.From(source, 0.1049, 0.134, 0.2017, 0.0399),
+            Rect.From(source, 0.121, 0.1425, 0.1856, 0.0356));
         grantee = ResolvePairedIdentity(
             source,
-            RelativeRect(source, 0.5648, 0.248, 0.234, 0.0413),
-            RelativeRect(source, 0.5849, 0.2537, 0.2017, 0.0328));
-        return LooksLikeResolvedIdentity(grantor) && LooksLikeResolvedIdentity(grantee);
+            Rect.From(source, 0.5648, 0.248, 0.234, 0.0413),
+            Rect.From(source, 0.5849, 0.2537, 0.2017, 0.0328));
+        return LooksSupportedParty(grantor) && LooksSupportedParty(grantee);
     }
 
     private bool TryResolveIdentityTemplateB(SKBitmap source, out string grantor, out string grantee)
     {
-        grantor = ResolveSingleIdentity(source, RelativeRect(source, 0.1936, 0.077, 0.2299, 0.0513));
-        grantee = ResolveBestInitialedIdentity(source, RelativeRect(source, 0.407, 0.2055, 0.363, 0.0627), 205);
-        return LooksLikeResolvedIdentity(grantor) && LooksLikeResolvedIdentity(grantee);
+        grantor = ResolveSingleIdentity(source, Rect.From(source, 0.1936, 0.077, 0.2299, 0.0513));
+        grantee = ResolveBestInitialedIdentity(source, Rect.From(source, 0.407, 0.2055, 0.363, 0.0627), 205);
+        return LooksSupportedParty(grantor) && LooksSupportedParty(grantee);
     }
 
     private static bool LooksLikeTemplateAOpening(SKBitmap source, IReadOnlyList<WordBox> words)
@@ -209,13 +209,13 @@ internal sealed partial class GalvatraHistoricDeedFormExtractor : IDisposable
         grantor = string.Empty;
         var first = ResolvePairedIdentity(
             source,
-            RelativeRect(source, 0.2017, 0.1269, 0.1210, 0.0328),
-            RelativeRect(source, 0.1936, 0.1240, 0.1372, 0.0385));
+            Rect.From(source, 0.2017, 0.1269, 0.1210, 0.0328),
+            Rect.From(source, 0.1936, 0.1240, 0.1372, 0.0385));
         var second = ResolvePairedIdentity(
             source,
-            RelativeRect(source, 0.4236, 0.1269, 0.1412, 0.0328),
-            RelativeRect(source, 0.4034, 0.1226, 0.1815, 0.0428));
-        if (!LooksLikeResolvedIdentity(first) || !LooksLikeResolvedIdentity(second))
+            Rect.From(source, 0.4236, 0.1269, 0.1412, 0.0328),
+            Rect.From(source, 0.4034, 0.1226, 0.1815, 0.0428));
+        if (!LooksSupportedParty(first) || !LooksSupportedParty(second))
             return false;
 
         if (!TryGetIdentitySurname(first, out var firstSurname) || !TryGetIdentitySurname(second, out var secondSurname))
@@ -298,7 +298,7 @@ internal sealed partial class GalvatraHistoricDeedFormExtractor : IDisposable
             new Rect(labelLeft, labelTop, labelRight, labelBottom),
             new Rect(nameLeft, nameTop, nameRight, nameBottom));
 
-        if (!LooksLikeResolvedIdentity(potentialGrantor) || !LooksLikeResolvedIdentity(potentialGrantee))
+        if (!LooksSupportedParty(potentialGrantor) || !LooksSupportedParty(potentialGrantee))
             return false;
 
         var granteePlaceRect = new Rect(

@@ -1,5 +1,3 @@
-using GallaLor.Shared;
-
 using PDFtoImage;
 
 using RapidOcrNet;
@@ -393,13 +391,13 @@ namespace GallaLor.functions
                 voters.Add(voter);
             }
 
-            if (!TryBestVote(dayVotes, 2, out int resolvedDay, out _)
-                || !TryBestVote(monthVotes, 2, out int resolvedMonth, out _))
+            if (!TryGetConsensus(dayVotes, 2, out int resolvedDay, out _)
+                || !TryGetConsensus(monthVotes, 2, out int resolvedMonth, out _))
             {
                 return false;
             }
 
-            bool resolvedYear = TryBestVote(yearVotes, 2, out int yvYear, out _);
+            bool resolvedYear = TryGetConsensus(yearVotes, 2, out int yvYear, out _);
             if (!resolvedYear && label.Equals("FILED", StringComparison.OrdinalIgnoreCase) && corroboratingDate.HasValue)
             {
                 if (yearVotes.TryGetValue(corroboratingDate.Value.Year, out var voters) && voters.Count >= 1)

@@ -34,7 +34,7 @@ namespace GallaLor.functions
             if (!LooksLikeHistoricDeedText(mainText) || words.Count <= 0 || !LooksLikeHistoricLayout(words, source))
             {
                 if (LooksPotentiallyHistoricManuscript(mainText))
-                    results.AddRange(ExtractHistoricManuscript(source, allowAcreage: !LooksLikeMultiTractAcreage(mainText)));
+                    results.AddRange(ExtractHistoricManuscript(source, allowSingleLandMeasure: !LooksLikeMultiTractAcreage(mainText)));
                 return results;
             }
 
@@ -252,7 +252,7 @@ namespace GallaLor.functions
                 plausibleExecutionDate,
                 out var filedDate);
             if (!filedDateResolved &&
-                BuildFooterDateBand(source, words, historicBroadened: true) is Rect olderFooterBand)
+                BuildFooterDateBand(source, words, filed: true) is Rect olderFooterBand)
             {
                 footerReadings.AddRange(ReadRegionCandidates(
                     engine,
@@ -316,38 +316,38 @@ namespace GallaLor.functions
                 return false;
 
             var sell = words
-                .Where(w => WordMatches(w, "SELL", 1))
-                .OrderBy(w => WordIs(w, "SELL") ? 0 : 1)
+                .Where(w => IsNearLabelWord(w, "SELL", 1))
+                .OrderBy(w => IsLabelWord(w, "SELL") ? 0 : 1)
                 .ThenBy(w => w.Y)
                 .FirstOrDefault();
             var convey = sell == null
                 ? null
                 : words
-                    .Where(w => w.X > sell.X && WordMatches(w, "CONVEY", 2) && SameLine(sell, w))
-                    .OrderBy(w => WordIs(w, "CONVEY") ? 0 : 1)
+                    .Where(w => w.X > sell.X && IsNearLabelWord(w, "CONVEY", 2) && OnSameLabelLine(sell, w))
+                    .OrderBy(w => IsLabelWord(w, "CONVEY") ? 0 : 1)
                     .ThenBy(w => w.X)
                     .FirstOrDefault();
             if (sell == null || convey == null)
                 return TryResolveHistoricGenericDeed(words, mainText, out instrument);
 
             var warrant = words
-                .Where(w => w.Y > convey.Y && WordMatches(w, "WARRANT", 2))
-                .OrderBy(w => WordIs(w, "WARRANT") ? 0 : 1)
+                .Where(w => w.Y > convey.Y && IsNearLabelWord(w, "WARRANT", 2))
+                .OrderBy(w => IsLabelWord(w, "WARRANT") ? 0 : 1)
                 .ThenBy(w => w.Y)
                 .FirstOrDefault();
             if (warrant == null)
                 return TryResolveHistoricGenericDeed(words, mainText, out instrument);
 
             var forever = words
-                .Where(w => w.X > warrant.X && WordMatches(w, "FOREVER", 2) && SameLine(warrant, w))
-                .OrderBy(w => WordIs(w, "FOREVER") ? 0 : 1)
+                .Where(w => w.X > warrant.X && IsNearLabelWord(w, "FOREVER", 2) && OnSameLabelLine(warrant, w))
+                .OrderBy(w => IsLabelWord(w, "FOREVER") ? 0 : 1)
                 .ThenBy(w => w.X)
                 .FirstOrDefault();
             var defend = forever == null
                 ? null
                 : words
-                    .Where(w => w.X > forever.X && WordMatches(w, "DEFEND", 2) && SameLine(forever, w))
-                    .OrderBy(w => WordIs(w, "DEFEND") ? 0 : 1)
+                    .Where(w => w.X > forever.X && IsNearLabelWord(w, "DEFEND", 2) && OnSameLabelLine(forever, w))
+                    .OrderBy(w => IsLabelWord(w, "DEFEND") ? 0 : 1)
                     .ThenBy(w => w.X)
                     .FirstOrDefault();
             if (forever == null || defend == null)
@@ -356,7 +356,7 @@ namespace GallaLor.functions
             bool hasRecipient = words.Any(w =>
                 w.Y >= convey.Y &&
                 w.Y <= warrant.Y + Math.Max(220, warrant.Height * 6) &&
-                (WordMatches(w, "HEIRS", 2) || WordMatches(w, "ASSIGNS", 2)));
+                (IsNearLabelWord(w, "HEIRS", 2) || IsNearLabelWord(w, "ASSIGNS", 2)));
             if (!hasRecipient)
                 return TryResolveHistoricGenericDeed(words, mainText, out instrument);
 

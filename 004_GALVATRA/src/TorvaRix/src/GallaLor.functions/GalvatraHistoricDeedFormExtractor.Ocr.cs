@@ -7,8 +7,6 @@ using TesseractPix = TesseractOCR.Pix;
 namespace GallaLor.functions;
 internal sealed partial class GalvatraHistoricDeedFormExtractor : IDisposable
 {
-    private TesseractOCR.Engine? _historicEngine;
-
     private IReadOnlyList<Reading> ReadRegionCandidates(TesseractOCR.Engine engine, SKBitmap source,
         string detailFolder, int pageNumber, string tag, Rect rect, bool longText,
         IReadOnlyList<WordBox>? layoutWords = null)
@@ -259,7 +257,7 @@ internal sealed partial class GalvatraHistoricDeedFormExtractor : IDisposable
 
     private static string SelectSupportedParty(IReadOnlyList<Reading> readings, bool granteeMode, string requiredOccurrence)
     {
-        var candidates = new List<PartyCandidate>();
+        var candidates = new List<Reading>();
         foreach (var reading in readings)
         {
             var segments = reading.Text.Replace('\r', '\n').Split('\n', StringSplitOptions.RemoveEmptyEntries)
@@ -269,7 +267,7 @@ internal sealed partial class GalvatraHistoricDeedFormExtractor : IDisposable
                 var expanded = System.Text.RegularExpressions.Regex.Replace(segment, @"(?<=[a-z])(?=[A-Z])", " ");
                 var value = NormalizeHistoricParty(expanded, granteeMode);
                 if (LooksSupportedParty(value))
-                    candidates.Add(new PartyCandidate(value, reading.Engine, reading.Variant, reading.Occurrence));
+                    candidates.Add(new Reading(value, reading.Engine, reading.Variant, reading.Occurrence));
             }
         }
 
@@ -278,12 +276,12 @@ internal sealed partial class GalvatraHistoricDeedFormExtractor : IDisposable
         var ranked = candidates
             .Select(seed =>
             {
-                var matches = candidates.Where(other => PartySimilarity(seed.Value, other.Value) >= 0.58).ToList();
+                var matches = candidates.Where(other => PartySimilarity(seed.Text, other.Text) >= 0.58).ToList();
                 var engines = matches.Select(x => x.Engine).Distinct(StringComparer.OrdinalIgnoreCase).Count();
                 var variants = matches.Select(x => x.Variant).Distinct().Count();
                 var occurrences = matches.Select(x => x.Occurrence).Distinct(StringComparer.OrdinalIgnoreCase).Count();
                 var hasPrimary = matches.Any(x => x.Occurrence.Equals(requiredOccurrence, StringComparison.OrdinalIgnoreCase));
-                var similarity = matches.Sum(x => PartySimilarity(seed.Value, x.Value));
+                var similarity = matches.Sum(x => PartySimilarity(seed.Text, x.Text));
                 return new
                 {
                     Seed = seed,
@@ -300,13 +298,13 @@ internal sealed partial class GalvatraHistoricDeedFormExtractor : IDisposable
             .ThenByDescending(x => x.Support)
             .ThenByDescending(x => x.Engines)
             .ThenByDescending(x => x.Similarity)
-            .ThenByDescending(x => NameShapeScore(x.Seed.Value))
+            .ThenByDescending(x => NameShapeScore(x.Seed.Text))
             .ToList();
         if (ranked.Count == 0) return string.Empty;
         var best = ranked[0];
         if (ranked.Count > 1 && best.Occurrences == ranked[1].Occurrences && best.Support == ranked[1].Support
             && best.Engines == ranked[1].Engines
-            && PartySimilarity(best.Seed.Value, ranked[1].Seed.Value) < 0.45) return string.Empty;
-        return best.Seed.Value;
+            && PartySimilarity(best.Seed.Text, ranked[1].Seed.Text) < 0.45) return string.Empty;
+        return best.Seed.Text;
     }
 }
