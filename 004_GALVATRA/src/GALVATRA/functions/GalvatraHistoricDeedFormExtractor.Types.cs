@@ -89,13 +89,14 @@ internal sealed partial class GalvatraHistoricDeedFormExtractor : IDisposable
         return output;
     }
 
-    // Initials are the single letters before the last word of three or more letters, which is the surname.
+    // From the first single-letter initial on: up to two initials, then the surname (the next word of three or more letters).
     private static IEnumerable<(char? First, char? Second, string Surname)> ExtractWarrantyIdentityFragments(string? text)
     {
         var tokens = Regex.Matches(text ?? string.Empty, "[A-Za-z]+").Select(m => m.Value).ToList();
-        var last = tokens.FindLastIndex(t => t.Length >= 3);
+        var start = Math.Max(0, tokens.FindIndex(t => t.Length == 1));
+        var last = tokens.FindIndex(start, t => t.Length >= 3 && !IsIdentityStopToken(t));
         if (last < 0) yield break;
-        var initials = tokens.Take(last).Where(t => t.Length == 1).Select(t => (char?)char.ToUpperInvariant(t[0])).TakeLast(2).ToList();
+        var initials = tokens.Skip(start).Take(last - start).Where(t => t.Length == 1).Select(t => (char?)char.ToUpperInvariant(t[0])).Take(2).ToList();
         yield return (initials.Count > 0 ? initials[0] : null, initials.Count > 1 ? initials[1] : null, TitleIdentity(tokens[last]));
     }
 

@@ -545,7 +545,7 @@ namespace GallaLor.functions
                 }
             }
 
-            string monthGroup = @"(?<month>[A-Za-z]{3,10})";
+            string monthGroup = @"\b(?<month>[A-Za-z]{3,10})\b";
             string yearGroup = @"(?<year>(?:17|18|19|20)\s*\d\s*\d)(?!\d)";
             var match = Regex.Match(normalized, @"(?i)(?<day>\d{1,2})(?:st|nd|rd|th)?\D{0,20}" + monthGroup + @"\D{0,20}" + yearGroup);
             if (!match.Success)
@@ -598,23 +598,26 @@ namespace GallaLor.functions
                 return false;
             }
 
+            // A whole month name or its abbreviation, else the nearest month within one OCR error (two for long words).
+            int bestDistance = clean.Length >= 7 ? 3 : clean.Length >= 5 ? 2 : 1;
             for (int i = 0; i < Months.Length; i++)
             {
                 string candidate = Months[i].ToLowerInvariant();
-                if (candidate.StartsWith(clean[..Math.Min(3, clean.Length)], StringComparison.OrdinalIgnoreCase))
+                if (candidate.StartsWith(clean, StringComparison.OrdinalIgnoreCase))
                 {
                     month = i + 1;
                     return true;
                 }
 
-                if (Distance(clean, candidate) <= 2)
+                int distance = Distance(clean, candidate);
+                if (distance < bestDistance)
                 {
                     month = i + 1;
-                    return true;
+                    bestDistance = distance;
                 }
             }
 
-            return false;
+            return month > 0;
         }
     }
 }
