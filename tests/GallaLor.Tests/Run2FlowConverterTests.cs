@@ -22,7 +22,7 @@ public class Run2FlowConverterTests
             new() { InstrumentName = "Affidavit of Heirship", InstrumentDate = "6/1/1930", Book = "20", Page = "7", Grantor = "Mary Jones", Grantee = "Heirs of Mary Jones" },
         });
 
-        var (texts, arrows, printArea) = ConvertAndRead(input, folder);
+        var (texts, arrows, printArea, rightmost) = ConvertAndRead(input, folder);
 
         Assert.Equal(5, texts.Count); // title, three entries, landman
         Assert.StartsWith("Limited Mineral Flowchart\nTract 1018-103", texts[0]);
@@ -33,6 +33,9 @@ public class Run2FlowConverterTests
         Assert.StartsWith("Landman:", texts[4]);
         Assert.Equal(new[] { "triangle", "triangle", "triangle" }, arrows);
         Assert.Matches(@"^'Generated Flowchart'!\$A\$1:\$[A-Z]+\$\d+$", printArea);
+        // The print area reaches past the rightmost box: columns are 2.25 characters, about 15.75 points, wide.
+        var lastColumn = printArea!.Split('$')[3].Aggregate(0, (n, c) => n * 26 + c - 'A' + 1);
+        Assert.True(lastColumn * 15.75 >= rightmost, $"{printArea} ends before {rightmost} pt");
     }
 
     [Fact]
@@ -58,7 +61,7 @@ public class Run2FlowConverterTests
             book.SaveAs(input);
         }
 
-        var (texts, arrows, _) = ConvertAndRead(input, folder);
+        var (texts, arrows, _, _) = ConvertAndRead(input, folder);
 
         Assert.Equal(6, texts.Count);
         Assert.Contains(texts, t => t.StartsWith("20-7\nAffidavit of Heirship"));
@@ -82,8 +85,9 @@ public class Run2FlowConverterTests
         Assert.False(File.Exists(output));
     }
 
-    // Converts, then reads the text boxes' texts (paragraphs joined by \n), the connectors' end arrowheads and the print area.
-    private static (List<string> Texts, List<string> Arrows, string? PrintArea) ConvertAndRead(string input, string folder)
+    // Converts, then reads the text boxes' texts (paragraphs joined by \n), the connectors' end arrowheads, the print area
+    // and the rightmost shape edge in points.
+    private static (List<string> Texts, List<string> Arrows, string? PrintArea, double Rightmost) ConvertAndRead(string input, string folder)
     {
         var output = Path.Combine(folder, "flowchart.xlsx");
         new Run2FlowConverter().ConvertRunsheetToFlowchart(input, output);
@@ -101,6 +105,7 @@ public class Run2FlowConverterTests
             .Select(c => c.Descendants<A.TailEnd>().SingleOrDefault()?.Type?.InnerText ?? "none")
             .ToList();
         var printArea = workbookPart.Workbook.Descendants<DefinedName>().SingleOrDefault(n => n.Name == "_xlnm.Print_Area")?.Text;
-        return (texts, arrows, printArea);
+        var rightmost = drawing.Descendants<A.Transform2D>().Max(x => (x.Offset!.X!.Value + x.Extents!.Cx!.Value) / 12700.0);
+        return (texts, arrows, printArea, rightmost);
     }
 }

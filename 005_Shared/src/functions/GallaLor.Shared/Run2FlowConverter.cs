@@ -1949,9 +1949,9 @@ public sealed class Run2FlowConverter
         }
 
         // Rows use the 14.25-point height set in SetupWorksheet; columns use
-        // BranchBoxLeft as an empirical points-per-column conversion.
+        // the 2.25-character width set there, about 15.75 points.
         var renderRows = Math.Max(35, (int)Math.Ceiling(bottommost / 14.25f));
-        var renderColumns = Math.Max(16, (int)Math.Ceiling(rightmost / BranchBoxLeft));
+        var renderColumns = Math.Max(16, (int)Math.Ceiling(rightmost / 15.75f));
 
         Range? printRange = null;
         Range? topLeft = null;
