@@ -25,6 +25,8 @@ public class SuiteTests
         // entries start on row 3, one row each
         Assert.Equal(4, sheet.LastRowUsed()!.RowNumber());
         Assert.Equal("Mary Jones", sheet.Cell(3, 13).GetString());
+        // Excel's dates start in 1900: an older date stays text, as Run2Flow reads it back.
+        Assert.Equal("1/5/1890", sheet.Cell(3, 5).Value.ToString());
         Assert.Equal("Mineral Deed", sheet.Cell(4, 2).GetString());
 
         var error = Assert.Throws<Exception>(() => new RunsheetWriter().WriteRunsheet(" ", entries));

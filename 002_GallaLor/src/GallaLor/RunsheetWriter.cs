@@ -180,7 +180,7 @@ namespace GallaLor
 
         private void WriteDateCell(IXLCell cell, string? value)
         {
-            if (DateTime.TryParse(value, out DateTime parsed))
+            if (DateTime.TryParse(value, out DateTime parsed) && parsed.Year >= 1900)
             {
                 cell.Value = parsed;
                 cell.Style.DateFormat.Format = "m/d/yyyy";
