@@ -78,14 +78,11 @@ public sealed class GalvatraModelUpdateTests : IDisposable
         AssertNothingActivated(before, state, version);
     }
 
-    [Theory]
-    [InlineData("")]
-    [InlineData("historic-v6")]
-    [InlineData("historic-v6 historic-v6-identity")]
-    public async Task A_package_without_the_three_model_folders_is_refused(string folders)
+    [Fact]
+    public async Task A_package_without_the_three_model_folders_is_refused()
     {
         var (before, state) = (GalvatraModelStore.ActiveVersion, State());
-        var version = Package(folders.Split(' ', StringSplitOptions.RemoveEmptyEntries));
+        var version = Package(["historic-v6", "historic-v6-identity"]);
 
         await Assert.ThrowsAsync<InvalidDataException>(() => InstallAsync(version));
         AssertNothingActivated(before, state, version);

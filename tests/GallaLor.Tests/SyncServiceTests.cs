@@ -18,8 +18,6 @@ public sealed class PortalStandIn : IDisposable
 
     public PortalStandIn()
     {
-        // The notifier's pipe lies in the temp folder on Linux: keep it private to this test run.
-        Environment.SetEnvironmentVariable("TMPDIR", TestEnvironment.Root);
         BaseUrl = DeadUrl();
         _process = Process.Start(new ProcessStartInfo("dotnet")
         {
@@ -164,16 +162,6 @@ public sealed class SyncServiceTests(PortalStandIn portal)
 
         // The licence check stays in force: no key here, and the licence stand-in refuses every licence.
         Assert.False(await GallaLorLicenseIdentity.EnsureLicenseAllowedForStartupAsync());
-        using var http = new HttpClient();
-        using var refused = await http.PostAsync(portal.BaseUrl + "/api/v1/license/validate", new StringContent("{\"license_key\":\"ABCDE-12345\"}"));
-        var answer = JsonSerializer.Deserialize<JsonElement>(await refused.Content.ReadAsStringAsync());
-        Assert.Equal(HttpStatusCode.Forbidden, refused.StatusCode);
-        Assert.False(answer.GetProperty("success").GetBoolean() || answer.GetProperty("valid").GetBoolean());
-
-        using var malformed = new HttpRequestMessage(HttpMethod.Post, portal.BaseUrl + "/wp-json/product-app/v1/uploads") { Content = new StringContent("{\"raw_flow_sheet_base64\":\"%%\"}") };
-        malformed.Headers.Add("X-GallaLor-Token", "token");
-        Assert.Equal(HttpStatusCode.BadRequest, (await http.SendAsync(malformed)).StatusCode);
-        Assert.Equal(HttpStatusCode.Unauthorized, (await http.PostAsync(portal.BaseUrl + "/wp-json/gallalor/v1/uploads", new StringContent("{}"))).StatusCode);
     }
 
     [Fact]

@@ -13,6 +13,8 @@ internal static class TestEnvironment
     {
         Directory.CreateDirectory(Root);
         Environment.SetEnvironmentVariable("XDG_CONFIG_HOME", Root);
+        // The notifier's pipe lies in the temp folder on Linux: keep it private to this test run.
+        Environment.SetEnvironmentVariable("TMPDIR", Root);
         Environment.SetEnvironmentVariable("GALLALOR_GALVATRA_MODEL_ROOT", Path.Combine(Root, "models"));
         // No test reaches the product's own hosts: until a test starts the portal stand-in, the endpoints point at a closed loopback port.
         PortalStandIn.PointSettingsAt("http://127.0.0.1:9");
