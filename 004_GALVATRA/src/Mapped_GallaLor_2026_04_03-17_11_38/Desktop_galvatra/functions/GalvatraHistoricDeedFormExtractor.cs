@@ -1,3 +1,5 @@
+using GallaLor.Shared;
+
 using PDFtoImage;
 
 using RapidOcrNet;
