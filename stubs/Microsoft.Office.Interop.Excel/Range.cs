@@ -54,12 +54,15 @@ public class Range
         };
     }
 
+    // Worksheet.Cells: a width or height set on it becomes the sheet's default.
+    private bool IsWholeSheet => Cells.RowCount() == XLHelper.MaxRowNumber && Cells.ColumnCount() == XLHelper.MaxColumnNumber;
+
     public double ColumnWidth
     {
         get => Cells.Worksheet.Column(Cells.RangeAddress.FirstAddress.ColumnNumber).Width;
         set
         {
-            if (Cells.RowCount() == XLHelper.MaxRowNumber && Cells.ColumnCount() == XLHelper.MaxColumnNumber)
+            if (IsWholeSheet)
             {
                 Cells.Worksheet.ColumnWidth = value;
             }
@@ -75,7 +78,7 @@ public class Range
         get => Cells.Worksheet.Row(Cells.RangeAddress.FirstAddress.RowNumber).Height;
         set
         {
-            if (Cells.RowCount() == XLHelper.MaxRowNumber && Cells.ColumnCount() == XLHelper.MaxColumnNumber)
+            if (IsWholeSheet)
             {
                 Cells.Worksheet.RowHeight = value;
             }
