@@ -435,6 +435,7 @@ namespace GallaLor
             // 
             // Run2Flow
             // 
+            Font = new Font("Segoe UI", 9F);
             AutoScaleDimensions = new SizeF(7F, 15F);
             AutoScaleMode = AutoScaleMode.Font;
             ClientSize = new Size(626, 159);
