@@ -58,6 +58,7 @@ public class Run2FlowConverterTests
             for (var r = 0; r < rows.Length; r++)
                 for (var c = 0; c < rows[r].Length; c++)
                     sheet.Cell(r + 3, c + 1).Value = rows[r][c];
+            sheet.Cell(7, 3).Value = 21000; // a numeric book is no date
             book.SaveAs(input);
         }
 
@@ -65,7 +66,7 @@ public class Run2FlowConverterTests
 
         Assert.Equal(6, texts.Count);
         Assert.Contains(texts, t => t.StartsWith("20-7\nAffidavit of Heirship"));
-        Assert.Contains(texts, t => t.StartsWith("REVIEW - LINK NOT PROVEN\n21-8\nProbate"));
+        Assert.Contains(texts, t => t.StartsWith("REVIEW - LINK NOT PROVEN\n21000-8\nProbate"));
         Assert.Equal(3, arrows.Count); // main chain, linked branch, landman; none to the unproven branch
     }
 

@@ -93,7 +93,9 @@ public sealed class SyncServiceTests(PortalStandIn portal)
     {
         var (input, runsheet, runSheetId) = await QueueUploadAsync();
         var eventName = "test event " + Guid.NewGuid();
-        await GallaLorStorage.RecordTelemetryAndSyncAsync("test_event", eventName);
+        GallaLorStorage.SaveSetting("UploadOriginalFileName", "false");
+        await GallaLorStorage.RecordTelemetryAndSyncAsync("test_event", eventName, sourceFileName: "Smith tract.xlsx");
+        GallaLorStorage.SaveSetting("UploadOriginalFileName", "true");
 
         await portal.Worker.RunCycleAsync();
 
@@ -103,7 +105,8 @@ public sealed class SyncServiceTests(PortalStandIn portal)
         Assert.Contains("Mary Jones", File.ReadAllText(Path.Combine(upload, "payload.json")));
         Assert.Equal(0L, Scalar($"SELECT COUNT(*) FROM PendingUploads WHERE RunSheetId = {runSheetId}"));
         Assert.Equal(0L, Scalar($"SELECT COUNT(*) FROM RunSheets WHERE Id = {runSheetId}"));
-        Assert.NotNull(portal.Received("telemetry", p => p.GetProperty("event_name").GetString() == eventName));
+        // The original file name stays out of telemetry while its upload setting is off.
+        Assert.NotNull(portal.Received("telemetry", p => p.GetProperty("event_name").GetString() == eventName && p.GetProperty("source_file_name").GetString() == ""));
         Assert.Equal(0L, Scalar($"SELECT COUNT(*) FROM PendingTelemetry WHERE PayloadJson LIKE '%{eventName}%'"));
     }
 

@@ -1113,7 +1113,9 @@ public static class GallaLorStorage
             ["message"] = message,
             ["details"] = details,
             ["context"] = context,
-            ["source_file_name"] = sourceFileName,
+            ["source_file_name"] = GetSettingBool("UploadOriginalFileName", true)
+                ? sourceFileName
+                : string.Empty,
             ["processed_file_name"] = FirstContextValue("processed_file_name", null),
             ["entry_count"] = entryCount,
             ["conversion_duration_ms"] = FirstContextValue("conversion_duration_ms", null),

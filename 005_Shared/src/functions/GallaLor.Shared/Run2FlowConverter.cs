@@ -2040,8 +2040,6 @@ public sealed class Run2FlowConverter
                 DateTime d => d.ToString("M/d/yyyy"),
                 double d when treatNumericAsDate && d > 0 && d < 60000 =>
                     DateTime.FromOADate(d).ToString("M/d/yyyy"),
-                double d when !treatNumericAsDate && d > 20000 && d < 60000 =>
-                    DateTime.FromOADate(d).ToString("M/d/yyyy"),
                 _ => Convert.ToString(value) ?? string.Empty
             };
         }
