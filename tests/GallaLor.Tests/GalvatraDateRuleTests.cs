@@ -3,7 +3,7 @@ using GallaLor.functions;
 
 namespace GallaLor.Tests;
 
-// The historic deed extractor's date helpers (private statics of an internal class, called as the class calls them).
+// The historic deed extractor's date, acreage and party helpers (private statics of an internal class, called as the class calls them).
 public class GalvatraDateRuleTests
 {
     private static readonly Type Extractor = typeof(PdfOcrBatchProcessor).Assembly.GetType("GallaLor.functions.GalvatraHistoricDeedFormExtractor")!;
@@ -43,5 +43,17 @@ public class GalvatraDateRuleTests
         Assert.Equal(21, Call("TryResolveOrdinalDay", "this twenty first day of", 0).Args[1]);
         Assert.Equal(23, Call("TryResolveOrdinalDay", "the Twenty Third day", 0).Args[1]);
         Assert.Equal(5, Call("TryResolveOrdinalDay", "the fifth day", 0).Args[1]);
+    }
+
+    [Fact]
+    public void Acreage_words_and_party_titles_read_as_written()
+    {
+        // Short common words are no number words: "on" is not "one", "the" is not "three".
+        Assert.Equal("20 acres", Call("TryParseLocalizedAcreage", "containing twenty acres on the north", true, null, 0).Args[2]);
+        Assert.Equal("20-1/4 acres", Call("TryParseLocalizedAcreage", "twenty acres in the tract, one fourth (1/4)", true, null, 0).Args[2]);
+
+        var party = Extractor.GetMethod("NormalizeHistoricParty", BindingFlags.NonPublic | BindingFlags.Static)!;
+        Assert.Equal("Mrs. Mary Smith", party.Invoke(null, new object[] { "MRS Mary Smith", false }));
+        Assert.Equal("Mr. John Smith", party.Invoke(null, new object[] { "Mr John Smith", false }));
     }
 }

@@ -75,7 +75,7 @@ internal sealed partial class GalvatraHistoricDeedFormExtractor : IDisposable
             int parsed = word.Value;
             for (int next = index + 1; next <= Math.Min(index + 3, tokens.Length - 1); next++)
             {
-                KeyValuePair<string, int> unit = ones.FirstOrDefault(item => Similar(tokens[next], item.Key, 1));
+                KeyValuePair<string, int> unit = ones.FirstOrDefault(item => Similar(tokens[next], item.Key, item.Key.Length > 3 ? 1 : 0));
                 if (string.IsNullOrEmpty(unit.Key))
                     continue;
                 parsed += unit.Value;
@@ -84,8 +84,8 @@ internal sealed partial class GalvatraHistoricDeedFormExtractor : IDisposable
             IEnumerable<string> context = tokens.Skip(index + 1).Take(6);
             if (Regex.IsMatch(normalized, @"/\s*4\b"))
             {
-                bool three = context.Any(token => Similar(token, "THREE", 2));
-                bool one = context.Any(token => Similar(token, "ONE", 1));
+                bool three = context.Any(token => Similar(token, "THREE", 1));
+                bool one = context.Any(token => Similar(token, "ONE", 0));
                 if (three)
                 {
                     acreage = parsed.ToString(CultureInfo.InvariantCulture) + "-3/4 acres";

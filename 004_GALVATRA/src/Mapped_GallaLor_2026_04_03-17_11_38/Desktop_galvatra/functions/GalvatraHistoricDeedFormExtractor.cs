@@ -29,7 +29,7 @@ namespace GallaLor.functions
             value = Regex.Replace(value, @"(?i)\b(?:PRESENTS|DOLLARS)\b.*$", string.Empty);
 
             value = Regex.Replace(value, @"(?i)\bMRS\.?\s*", "Mrs. ");
-            value = Regex.Replace(value, @"(?i)\bMR\.?\s*", "Mr. ");
+            value = Regex.Replace(value, @"(?i)\bMR\b\.?\s*", "Mr. ");
             value = Regex.Replace(value, @"(?i)\bWID0W\b", "widow");
             value = Regex.Replace(value, @"(?i)\bHUSBAMD\b|\bHUSBANO\b", "husband");
             value = Regex.Replace(value, @"\b(?<i>[A-Z])\b(?=\s+[A-Z]\b|\s+[A-Z][a-z]{2,})", "${i}.");
