@@ -1,5 +1,5 @@
 // Stand-in for the Excel interop assembly (Excel cannot be had here): Application, Workbooks,
-// Workbook, Sheets, Worksheet and the enums that Run2FlowConverter and _x_ParsedSpreadsheetWriter use.
+// Workbook, Sheets, Worksheet and the enums that Run2FlowConverter and ParsedSpreadsheetWriter use.
 // Workbooks are read and written with ClosedXML; SaveAs then adds the sheets' shapes as a drawing part.
 using System;
 using System.Collections.Generic;
