@@ -15,14 +15,14 @@ namespace GallaLor
         private bool _isProcessing;
 
         private System.ComponentModel.IContainer? components = null;
-        private TextBox textBox1;
-        private Label label1;
-        private Button button1;
+        private TextBox runsheetPathTextBox;
+        private Label runsheetPathLabel;
+        private Button browseButton;
         private Button button2;
-        private Button button3;
-        private Label label2;
+        private Button closeButton;
+        private Label progressLabel;
         private ProgressBar progressBar1;
-        private Label label3;
+        private Label statusLabel;
 
         public Run2Flow()
         {
@@ -47,7 +47,7 @@ namespace GallaLor
             button2.Enabled = isLicensed && !_isProcessing;
         }
 
-        private void button1_Click(object sender, EventArgs e)
+        private void browseButton_Click(object sender, EventArgs e)
         {
             using (OpenFileDialog openFileDialog = new OpenFileDialog())
             {
@@ -73,7 +73,7 @@ namespace GallaLor
                     return;
                 }
 
-                textBox1.Text = openFileDialog.FileName;
+                runsheetPathTextBox.Text = openFileDialog.FileName;
 
                 if (GallaLorStorage.GetSettingBool("RememberLastSelectedFolder", true))
                 {
@@ -92,7 +92,7 @@ namespace GallaLor
             await ProcessRun2FlowAsync();
         }
 
-        private void button3_Click(object sender, EventArgs e)
+        private void closeButton_Click(object sender, EventArgs e)
         {
             Close();
         }
@@ -111,13 +111,13 @@ namespace GallaLor
                 return;
             }
 
-            if (string.IsNullOrWhiteSpace(textBox1.Text))
+            if (string.IsNullOrWhiteSpace(runsheetPathTextBox.Text))
             {
                 MessageBox.Show(this, "Please select a GallaLor runsheet first.", "Missing Runsheet", MessageBoxButtons.OK, MessageBoxIcon.Warning);
                 return;
             }
 
-            string inputFilePath = textBox1.Text.Trim();
+            string inputFilePath = runsheetPathTextBox.Text.Trim();
 
             if (!File.Exists(inputFilePath))
             {
@@ -136,9 +136,9 @@ namespace GallaLor
             {
                 _isProcessing = true;
                 SetProcessingStatus();
-                button1.Enabled = false;
+                browseButton.Enabled = false;
                 button2.Enabled = false;
-                button3.Enabled = false;
+                closeButton.Enabled = false;
 
                 await RecordRun2FlowTelemetryAsync(
                     "conversion_started",
@@ -176,8 +176,8 @@ namespace GallaLor
             finally
             {
                 _isProcessing = false;
-                button1.Enabled = true;
-                button3.Enabled = true;
+                browseButton.Enabled = true;
+                closeButton.Enabled = true;
                 SetIdleStatus();
                 RefreshLicensedState();
             }
@@ -294,8 +294,8 @@ namespace GallaLor
 
         private void SetProcessingStatus()
         {
-            label3.Text = "Please wait...";
-            label3.ForeColor = Color.Red;
+            statusLabel.Text = "Please wait...";
+            statusLabel.ForeColor = Color.Red;
 
             if (progressBar1.Style != ProgressBarStyle.Blocks)
             {
@@ -309,8 +309,8 @@ namespace GallaLor
 
         private void SetIdleStatus()
         {
-            label3.Text = "Idle";
-            label3.ForeColor = SystemColors.ControlText;
+            statusLabel.Text = "Idle";
+            statusLabel.ForeColor = SystemColors.ControlText;
 
             if (progressBar1.Style != ProgressBarStyle.Blocks)
             {
@@ -352,41 +352,41 @@ namespace GallaLor
 
         private void InitializeComponent()
         {
-            textBox1 = new TextBox();
-            label1 = new Label();
-            button1 = new Button();
+            runsheetPathTextBox = new TextBox();
+            runsheetPathLabel = new Label();
+            browseButton = new Button();
             button2 = new Button();
-            button3 = new Button();
-            label2 = new Label();
+            closeButton = new Button();
+            progressLabel = new Label();
             progressBar1 = new ProgressBar();
-            label3 = new Label();
+            statusLabel = new Label();
             SuspendLayout();
             // 
-            // textBox1
+            // runsheetPathTextBox
             // 
-            textBox1.Location = new Point(223, 57);
-            textBox1.Name = "textBox1";
-            textBox1.Size = new Size(187, 23);
-            textBox1.TabIndex = 0;
+            runsheetPathTextBox.Location = new Point(223, 57);
+            runsheetPathTextBox.Name = "runsheetPathTextBox";
+            runsheetPathTextBox.Size = new Size(187, 23);
+            runsheetPathTextBox.TabIndex = 0;
             // 
-            // label1
+            // runsheetPathLabel
             // 
-            label1.AutoSize = true;
-            label1.Location = new Point(140, 60);
-            label1.Name = "label1";
-            label1.Size = new Size(65, 15);
-            label1.TabIndex = 1;
-            label1.Text = "Select Run:";
+            runsheetPathLabel.AutoSize = true;
+            runsheetPathLabel.Location = new Point(140, 60);
+            runsheetPathLabel.Name = "runsheetPathLabel";
+            runsheetPathLabel.Size = new Size(65, 15);
+            runsheetPathLabel.TabIndex = 1;
+            runsheetPathLabel.Text = "Select Run:";
             // 
-            // button1
+            // browseButton
             // 
-            button1.Location = new Point(416, 57);
-            button1.Name = "button1";
-            button1.Size = new Size(75, 23);
-            button1.TabIndex = 2;
-            button1.Text = "Browse";
-            button1.UseVisualStyleBackColor = true;
-            button1.Click += button1_Click;
+            browseButton.Location = new Point(416, 57);
+            browseButton.Name = "browseButton";
+            browseButton.Size = new Size(75, 23);
+            browseButton.TabIndex = 2;
+            browseButton.Text = "Browse";
+            browseButton.UseVisualStyleBackColor = true;
+            browseButton.Click += browseButton_Click;
             // 
             // button2
             // 
@@ -398,24 +398,24 @@ namespace GallaLor
             button2.UseVisualStyleBackColor = true;
             button2.Click += button2_Click;
             // 
-            // button3
+            // closeButton
             // 
-            button3.Location = new Point(12, 124);
-            button3.Name = "button3";
-            button3.Size = new Size(96, 23);
-            button3.TabIndex = 4;
-            button3.Text = "GallaLor";
-            button3.UseVisualStyleBackColor = true;
-            button3.Click += button3_Click;
+            closeButton.Location = new Point(12, 124);
+            closeButton.Name = "closeButton";
+            closeButton.Size = new Size(96, 23);
+            closeButton.TabIndex = 4;
+            closeButton.Text = "GallaLor";
+            closeButton.UseVisualStyleBackColor = true;
+            closeButton.Click += closeButton_Click;
             // 
-            // label2
+            // progressLabel
             // 
-            label2.AutoSize = true;
-            label2.Location = new Point(299, 99);
-            label2.Name = "label2";
-            label2.Size = new Size(55, 15);
-            label2.TabIndex = 5;
-            label2.Text = "Progress:";
+            progressLabel.AutoSize = true;
+            progressLabel.Location = new Point(299, 99);
+            progressLabel.Name = "progressLabel";
+            progressLabel.Size = new Size(55, 15);
+            progressLabel.TabIndex = 5;
+            progressLabel.Text = "Progress:";
             // 
             // progressBar1
             // 
@@ -424,14 +424,14 @@ namespace GallaLor
             progressBar1.Size = new Size(254, 23);
             progressBar1.TabIndex = 6;
             // 
-            // label3
+            // statusLabel
             // 
-            label3.AutoSize = true;
-            label3.Location = new Point(12, 99);
-            label3.Name = "label3";
-            label3.Size = new Size(26, 15);
-            label3.TabIndex = 7;
-            label3.Text = "Idle";
+            statusLabel.AutoSize = true;
+            statusLabel.Location = new Point(12, 99);
+            statusLabel.Name = "statusLabel";
+            statusLabel.Size = new Size(26, 15);
+            statusLabel.TabIndex = 7;
+            statusLabel.Text = "Idle";
             // 
             // Run2Flow
             // 
@@ -439,14 +439,14 @@ namespace GallaLor
             AutoScaleDimensions = new SizeF(7F, 15F);
             AutoScaleMode = AutoScaleMode.Font;
             ClientSize = new Size(626, 159);
-            Controls.Add(label3);
+            Controls.Add(statusLabel);
             Controls.Add(progressBar1);
-            Controls.Add(label2);
-            Controls.Add(button3);
+            Controls.Add(progressLabel);
+            Controls.Add(closeButton);
             Controls.Add(button2);
-            Controls.Add(button1);
-            Controls.Add(label1);
-            Controls.Add(textBox1);
+            Controls.Add(browseButton);
+            Controls.Add(runsheetPathLabel);
+            Controls.Add(runsheetPathTextBox);
             MaximizeBox = false;
             MinimizeBox = false;
             Name = "Run2Flow";
@@ -499,13 +499,13 @@ namespace GallaLor
             menuStrip.BringToFront();
 
             // Clean, WinForms-style layout below the top menu.
-            button3.Visible = false;
-            textBox1.Location = new Point(223, 52); textBox1.Size = new Size(268, 23);
-            label1.Location = new Point(140, 55);
-            button1.Location = new Point(497, 51);
-            label2.Location = new Point(140, 91);
+            closeButton.Visible = false;
+            runsheetPathTextBox.Location = new Point(223, 52); runsheetPathTextBox.Size = new Size(268, 23);
+            runsheetPathLabel.Location = new Point(140, 55);
+            browseButton.Location = new Point(497, 51);
+            progressLabel.Location = new Point(140, 91);
             progressBar1.Location = new Point(223, 86); progressBar1.Size = new Size(391, 23);
-            label3.Location = new Point(140, 126);
+            statusLabel.Location = new Point(140, 126);
             button2.Location = new Point(497, 120);
             ClientSize = new Size(626, 166);
         }
