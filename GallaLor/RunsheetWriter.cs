@@ -118,13 +118,13 @@ namespace GallaLor
 
         private void ApplyFinalFormatting(IXLWorksheet worksheet, int entryCount)
         {
-            int firstDataRow = 1;
+            int firstRow = 1;
             int firstEntryRow = 3;
             int lastEntryRow = Math.Max(firstEntryRow, entryCount + 2);
             int firstCol = 1;
             int lastCol = 15;
 
-            var allCells = worksheet.Range(firstDataRow, firstCol, lastEntryRow, lastCol);
+            var allCells = worksheet.Range(firstRow, firstCol, lastEntryRow, lastCol);
             var headerRange = worksheet.Range(1, firstCol, 1, lastCol);
             var entryRange = worksheet.Range(firstEntryRow, firstCol, lastEntryRow, lastCol);
 
