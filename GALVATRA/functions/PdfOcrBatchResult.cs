@@ -1,5 +1,3 @@
-using GallaLor.Shared.Contracts;
-
 namespace GallaLor.functions;
 
 public sealed record PdfOcrBatchResult(

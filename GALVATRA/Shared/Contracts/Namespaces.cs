@@ -1,5 +1,2 @@
-// Namespaces that PdfOcrBatchProcessor.cs, ocr/PdfOcrBatch.cs and the historic extractor import (GallaLor.Shared comes with
-// GallaLor.Shared.Contracts); they hold nothing those files use yet.
-namespace GallaLor.ocr { }
-
+// The historic extractor imports GallaLor.Shared, which comes with GallaLor.Shared.Contracts; it holds nothing that file uses yet.
 namespace GallaLor.Shared.Contracts { }
