@@ -8,7 +8,6 @@ using SkiaSharp;
 using TesseractOCR;
 using TesseractOCR.Enums;
 using TesseractOCR.Pix;
-using RectangleF = SkiaSharp.SKRect;
 
 namespace GallaLor.functions
 {
@@ -762,7 +761,7 @@ namespace GallaLor.functions
                 canvas.Clear(SKColors.White);
                 canvas.Translate(enlarged.Width / 2f, enlarged.Height / 2f);
                 canvas.RotateDegrees(angle);
-                canvas.DrawBitmap(cropped, new RectangleF(-enlarged.Width / 2f, -enlarged.Height / 2f, enlarged.Width / 2f, enlarged.Height / 2f));
+                canvas.DrawBitmap(cropped, new SKRect(-enlarged.Width / 2f, -enlarged.Height / 2f, enlarged.Width / 2f, enlarged.Height / 2f));
             }
 
             using var image = SKImage.FromBitmap(enlarged);
