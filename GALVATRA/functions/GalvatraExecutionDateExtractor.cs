@@ -47,9 +47,7 @@ internal sealed class GalvatraExecutionDateExtractor : IDisposable
             .FirstOrDefault();
         if (thisWord == null) return string.Empty;
 
-        int day;
-        var inlineDay = FindInlineDay(words, thisWord);
-        day = inlineDay ?? ReadDayConsensus(engine, sourceImage, sharedSource, detailFolder, pageNumber, thisWord);
+        var day = FindInlineDay(words, thisWord) ?? ReadDayConsensus(engine, sourceImage, sharedSource, detailFolder, pageNumber, thisWord);
         if (day is < 1 or > 31) return string.Empty;
 
         var monthWord = FindMonthWord(words, thisWord);
@@ -419,7 +417,7 @@ internal sealed class GalvatraExecutionDateExtractor : IDisposable
 
     private static List<WordBox> ReadWords(Engine engine, string imagePath)
         => GalvatraPageLayoutCache.ReadWords(engine, imagePath)
-            .Select(word => new WordBox(word.Text, word.Confidence, (int)word.X, (int)word.Y, (int)word.Width, (int)word.Height))
+            .Select(word => new WordBox(word.Text, word.Confidence, word.X, word.Y, word.Width, word.Height))
             .ToList();
 
     private static bool TryNormalizeMonth(string value, out string month)

@@ -503,8 +503,7 @@ namespace GallaLor.functions
                 }
             }
 
-            normal = BuildMonthEvidence();
-            return normal;
+            return BuildMonthEvidence();
 
             void AddMonthVote(string raw)
             {
@@ -720,7 +719,7 @@ namespace GallaLor.functions
                 for (var column = 0; column < width; column++)
                 {
                     var color = source.GetPixel(x + column, y + row);
-                    var luma = (int)((color.Red * 299 + color.Green * 587 + color.Blue * 114) / 1000);
+                    var luma = (color.Red * 299 + color.Green * 587 + color.Blue * 114) / 1000;
                     if (threshold > 0)
                     {
                         luma = luma < threshold ? 0 : 255;

@@ -199,7 +199,7 @@ internal static class GalvatraReverseStampFieldReader
         }
 
         var topExtent = (top.MaxX - top.MinX + 1) / (double)Math.Max(1, value.Width);
-        var lean = (top.MeanX - bottom.MeanX) / (double)Math.Max(1, value.Width);
+        var lean = (top.MeanX - bottom.MeanX) / Math.Max(1, value.Width);
         if (topExtent > 0.58 || lean < 0.12)
         {
             return 0;

@@ -196,13 +196,9 @@ internal sealed class GalvatraTestimonyExecutionDateExtractor : IDisposable
         var variants = 0;
         foreach (var slotCrop in slots)
         {
-            var slotLeft = slotCrop.X;
-            var slotTop = slotCrop.Y;
-            var slotWidth = slotCrop.Width;
-            var slotHeightCrop = slotCrop.Height;
             variants++;
             var crop = Path.Combine(detailFolder, $"page-{pageNumber:000}-galvatra-testimony-day-{variants:00}.png");
-            if (CreateCrop(source, crop, slotLeft, slotTop, Math.Min(slotWidth, source.Width - slotLeft), Math.Min(slotHeightCrop, source.Height - slotTop)))
+            if (CreateCrop(source, crop, slotCrop.X, slotCrop.Y, Math.Min(slotCrop.Width, source.Width - slotCrop.X), Math.Min(slotCrop.Height, source.Height - slotCrop.Y)))
             {
                 evidence.AddRange(ReadNumericStrings(engine, crop));
                 try

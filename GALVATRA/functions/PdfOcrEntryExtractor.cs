@@ -155,9 +155,8 @@ public sealed class PdfOcrEntryExtractor
             entry.InstrumentDate = structuredParsedDate.ToString("M/d/yyyy", System.Globalization.CultureInfo.InvariantCulture);
         }
         entry.EffectiveDate = entry.InstrumentDate;
-        var dateSearch = usesPrimaryWindow ? text : allText;
-        var filedDate = ExtractLabeledDate(dateSearch, "FILED", excludeHistoricalReference: false);
-        entry.RecordedDate = ExtractLabeledDate(dateSearch, "RECORDED", excludeHistoricalReference: true);
+        var filedDate = ExtractLabeledDate(dateText, "FILED", excludeHistoricalReference: false);
+        entry.RecordedDate = ExtractLabeledDate(dateText, "RECORDED", excludeHistoricalReference: true);
         entry.TractDescription = ExtractTractDescription(text);
         if (TryNormalizeStructuredHistoricTract(ExtractStructuredHistoricValue(structuredOverlayText, "TRACT"), out var structuredTract) &&
             (string.IsNullOrWhiteSpace(entry.TractDescription) ||

@@ -69,8 +69,6 @@ public static class PdfOcrFieldQualityGate
             entry.AbstractorsNotes = string.Empty;
         }
 
-        var filedDate = extracted.FiledDate;
-
         if (confidence < 55)
         {
             // A <55% OCR average means most of the page is handwriting or severe noise.
@@ -121,7 +119,7 @@ public static class PdfOcrFieldQualityGate
             extracted.InputPdf,
             extracted.OcrConfidence,
             entry,
-            filedDate,
+            extracted.FiledDate,
             warnings.Distinct(StringComparer.OrdinalIgnoreCase).ToList(),
             extracted.OcrRelationship,
             extracted.OcrMissingReferencesJson);
