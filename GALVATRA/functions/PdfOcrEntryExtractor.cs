@@ -362,18 +362,18 @@ public sealed class PdfOcrEntryExtractor
             }
         }
 
-        var firstFifty = string.Join(" ", text.Split('\n').Take(75));
-        var grant = Regex.IsMatch(firstFifty, @"(?i)\b(?:grant|granted)\b.{0,120}\b(?:sell|sold)\b.{0,120}\bconvey");
-        var warrantyClause = Regex.IsMatch(firstFifty, @"(?i)\bwarrant\w*\b.{0,100}\bforever\s+defend\b");
+        var openingText = string.Join(" ", text.Split('\n').Take(75));
+        var grant = Regex.IsMatch(openingText, @"(?i)\b(?:grant|granted)\b.{0,120}\b(?:sell|sold)\b.{0,120}\bconvey");
+        var warrantyClause = Regex.IsMatch(openingText, @"(?i)\bwarrant\w*\b.{0,100}\bforever\s+defend\b");
         if (grant && warrantyClause)
         {
             return "Warranty Deed";
         }
 
-        var conveyRecitation = Regex.IsMatch(firstFifty, @"(?i)\bconvey\w*\b") &&
-            Regex.IsMatch(firstFifty, @"(?i)\bTO\s+HAVE\s+AND\s+TO\s+HOLD\b");
+        var conveyRecitation = Regex.IsMatch(openingText, @"(?i)\bconvey\w*\b") &&
+            Regex.IsMatch(openingText, @"(?i)\bTO\s+HAVE\s+AND\s+TO\s+HOLD\b");
         var damagedWarrantyClause = Regex.IsMatch(
-            firstFifty,
+            openingText,
             @"(?i)\bwa[r]{1,2}[ae]?nt\w*\b.{0,180}\b(?:fore\w{1,6}\s+)?defen\w*\b");
         if (conveyRecitation && damagedWarrantyClause)
         {
@@ -2633,8 +2633,8 @@ public sealed class PdfOcrEntryExtractor
 
         // All-caps personal names are title-cased; organisations keep their casing.
         var letters = normalized.Where(char.IsLetter).ToArray();
-        var looksInorganic = Regex.IsMatch(normalized, @"(?i)\b(?:LLC|LLP|L\.P\.|INC\.?|CORP\.?|COMPANY|CO\.?|BANK|ASSOCIATION|TRUST)\b");
-        if (letters.Length > 0 && letters.All(char.IsUpper) && !looksInorganic)
+        var looksLikeOrganisation = Regex.IsMatch(normalized, @"(?i)\b(?:LLC|LLP|L\.P\.|INC\.?|CORP\.?|COMPANY|CO\.?|BANK|ASSOCIATION|TRUST)\b");
+        if (letters.Length > 0 && letters.All(char.IsUpper) && !looksLikeOrganisation)
         {
             normalized = CultureInfo.InvariantCulture.TextInfo.ToTitleCase(normalized.ToLowerInvariant());
             normalized = Regex.Replace(normalized, @"\b(?<initial>[A-Z])\.(?=\s|$)", match => match.Groups["initial"].Value.ToUpperInvariant() + ".");

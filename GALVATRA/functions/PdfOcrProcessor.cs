@@ -108,7 +108,7 @@ public sealed class PdfOcrProcessor
             allText.AppendLine(text);
 
             using var sourceBitmap = SKBitmap.Decode(renderedImage);
-            using var perfScope = GalvatraPageLayoutCache.BeginPage(renderedImage, detailFolder, pageNumber);
+            using var layoutCacheScope = GalvatraPageLayoutCache.BeginPage(renderedImage, detailFolder, pageNumber);
 
             // Modern Texas deeds commonly open with the instrument title near the top,
             // for example "SPECIAL WARRANTY DEED". Run a title-only crop here so the
@@ -133,7 +133,7 @@ public sealed class PdfOcrProcessor
             var isDateOrRecordingPage = LooksLikeDateOrRecordingPage(text);
             var isLikelyRecordingPage = index == pageCount - 1 || LooksLikeRecordingStampPage(text);
             var isWeakMainPage = recognized.Confidence * 100f < 70f;
-            bool runHistoricExtractor = isWeakMainPage
+            bool runGenericLowerPasses = isWeakMainPage
                 && (!lowMemory || !ShouldRunHistoricExtractor(text));
             bool runDetailPasses = isLikelyRecordingPage || isDateOrRecordingPage || isWeakMainPage;
             bool continuesAcceptedHistoricInstrument = acceptedHistoricInstrument
@@ -151,7 +151,7 @@ public sealed class PdfOcrProcessor
             {
                 var detailText = RunDetailPasses(
                     engine, renderedImage, sourceBitmap, detailFolder, pageNumber,
-                    isLikelyRecordingPage, text, runHistoricExtractor,
+                    isLikelyRecordingPage, text, runGenericLowerPasses,
                     skipHistoricExtractor: continuesAcceptedHistoricInstrument || modernContinuation,
                     historicExtractor, executionExtractor, testimonyExtractor);
 
