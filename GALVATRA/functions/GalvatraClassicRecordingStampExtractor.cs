@@ -65,18 +65,18 @@ internal sealed class GalvatraClassicRecordingStampExtractor : IDisposable
     var yearWord = row.FirstOrDefault(w => w.X > (dayWord?.X ?? anchor.X) && Math.Abs(w.Y + w.Height / 2 - center) <= 55 && TryYear(w.Text, out _));
     if (theWord is null || dayWord is null || yearWord is null || !TryYear(yearWord.Text, out var year) || row.FirstOrDefault(w =>
           w.X > theWord.X + theWord.Width && w.X < dayWord.X && Regex.IsMatch(w.Text ?? string.Empty, @"\d")) is null) return null;
-    var documentTop = Math.Max(0, anchor.Y - 42);
-    var documentHeight = 120;
+    var rowTop = Math.Max(0, anchor.Y - 42);
+    var rowHeight = 120;
     var dayStart = theWord.X + theWord.Width + 17;
     var dayWidth = Math.Clamp(dayWord.X - dayStart + 2, 125, 240);
-    var day = ReadDay(engine, source, detailFolder, pageNumber, filed ? "filed" : "recorded", dayStart, documentTop, dayWidth, documentHeight);
+    var day = ReadDay(engine, source, detailFolder, pageNumber, filed ? "filed" : "recorded", dayStart, rowTop, dayWidth, rowHeight);
     if (day < 1 || day > 31) return null;
     var ofWord = row.FirstOrDefault(w => w.X >= dayWord.X + dayWord.Width - 5 && Similar(w.Text, "OF", 1));
     var monthLeft = ofWord is not null ? ofWord.X + ofWord.Width + 8 : dayWord.X + dayWord.Width + 75;
     var adWord = row.FirstOrDefault(w => w.X > monthLeft && w.X < yearWord.X && IsAd(w.Text));
     var monthRight = Math.Min(adWord is null ? yearWord.X - 100 : adWord.X - 8, yearWord.X - 20);
     if (monthRight - monthLeft < 55) return null;
-    var month = ReadMonth(engine, source, detailFolder, pageNumber, filed ? "filed" : "recorded", monthLeft, documentTop, monthRight - monthLeft, documentHeight, samePageText);
+    var month = ReadMonth(engine, source, detailFolder, pageNumber, filed ? "filed" : "recorded", monthLeft, rowTop, monthRight - monthLeft, rowHeight, samePageText);
     return new RowEvidence(day, year, month);
   }
 

@@ -28,18 +28,18 @@ internal static class GalvatraLegalClauseEvidenceExtractor
             text,
             @"(?is)\bSUBJECT\s+HOWEVER\b(?<body>.{20,1400}?)(?=\bAND\s+SUBJECT\b|\bTO\s+HAVE\s+AND\s+TO\s+HOLD\b|$)");
         if (however.Success &&
-            TryBuildRoyaltyNote(however.Groups["body"].Value, allEvidence, layout, "SUBJECT HOWEVER", out var legacyNote))
+            TryBuildRoyaltyNote(however.Groups["body"].Value, allEvidence, layout, "SUBJECT HOWEVER", out var howeverNote))
         {
-            evidence.Add("GALVATRA NOTE SUBJECT HOWEVER=" + legacyNote);
+            evidence.Add("GALVATRA NOTE SUBJECT HOWEVER=" + howeverNote);
         }
 
         var subjectTo = Regex.Match(
             text,
             @"(?is)\bAND\s+SUBJECT\s+(?:TO\s+)?(?<body>.{20,1600}?)(?=\s*=====|\bTO\s+HAVE\s+AND\s+TO\s+HOLD\b|\bWITNESS\s+(?:MY|OUR)\s+HAND\b|$)");
         if (subjectTo.Success &&
-            TryBuildRoyaltyNote(subjectTo.Groups["body"].Value, allEvidence, layout, "SUBJECT TO", out var ruleNote))
+            TryBuildRoyaltyNote(subjectTo.Groups["body"].Value, allEvidence, layout, "SUBJECT TO", out var subjectToNote))
         {
-            evidence.Add("GALVATRA NOTE SUBJECT TO=" + ruleNote);
+            evidence.Add("GALVATRA NOTE SUBJECT TO=" + subjectToNote);
         }
 
         return evidence;

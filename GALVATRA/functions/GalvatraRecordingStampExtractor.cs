@@ -195,7 +195,7 @@ namespace GallaLor.functions
             IReadOnlyList<StampWord> row,
             SKBitmap? sharedSource)
         {
-            var safetySymbols = row
+            var confidentDays = row
                 .Where(word => word.X >= theWord.X + theWord.Width - 5 && word.X < dayLabel.X)
                 .Select(word =>
                 {
@@ -208,9 +208,9 @@ namespace GallaLor.functions
                     && item.word.Confidence >= 70f)
                 .Select(item => new { item.word, value = int.Parse(item.compact, CultureInfo.InvariantCulture) })
                 .ToList();
-            if (safetySymbols.Count == 1)
+            if (confidentDays.Count == 1)
             {
-                return safetySymbols[0].value;
+                return confidentDays[0].value;
             }
 
             using var ownedSource = sharedSource is null ? SKBitmap.Decode(sourcePath) : null;
@@ -220,20 +220,20 @@ namespace GallaLor.functions
                 return 0;
             }
 
-            var safetySymbol = row
+            var dayField = row
                 .Where(word => word.X >= theWord.X + theWord.Width - 5
                     && word.X < dayLabel.X
                     && !SimilarWord(word.Text, "THE", 2)
                     && !SimilarWord(word.Text, "DAY", 1))
                 .OrderByDescending(word => word.Width * word.Height)
                 .FirstOrDefault();
-            if (safetySymbol is not null
+            if (dayField is not null
                 && GalvatraReverseStampFieldReader.IsReversePolarity(
                     source,
-                    safetySymbol.X,
-                    safetySymbol.Y,
-                    safetySymbol.Width,
-                    safetySymbol.Height))
+                    dayField.X,
+                    dayField.Y,
+                    dayField.Width,
+                    dayField.Height))
             {
                 RapidOcrNet.RapidOcr? reverseOcr = null;
                 try { reverseOcr = GetLocalizedOcr(); }
@@ -244,21 +244,21 @@ namespace GallaLor.functions
                     detailFolder,
                     pageNumber,
                     prefix,
-                    safetySymbol.X,
-                    safetySymbol.Y,
-                    safetySymbol.Width,
-                    safetySymbol.Height,
+                    dayField.X,
+                    dayField.Y,
+                    dayField.Width,
+                    dayField.Height,
                     reverseOcr);
                 return reverse is >= 1 and <= 31 ? reverse : 0;
             }
 
-            var left = safetySymbol is not null ? safetySymbol.X - 12 : theWord.X + theWord.Width + 3;
-            var right = safetySymbol is not null ? safetySymbol.X + safetySymbol.Width + 14 : dayLabel.X + 3;
-            var top = safetySymbol is not null
-                ? safetySymbol.Y - 18
+            var left = dayField is not null ? dayField.X - 12 : theWord.X + theWord.Width + 3;
+            var right = dayField is not null ? dayField.X + dayField.Width + 14 : dayLabel.X + 3;
+            var top = dayField is not null
+                ? dayField.Y - 18
                 : Math.Min(theWord.Y, dayLabel.Y) - 24;
-            var bottom = safetySymbol is not null
-                ? safetySymbol.Y + safetySymbol.Height + 18
+            var bottom = dayField is not null
+                ? dayField.Y + dayField.Height + 18
                 : Math.Max(theWord.Y + theWord.Height, dayLabel.Y + dayLabel.Height) + 30;
             left = Math.Max(0, left);
             top = Math.Max(0, top);

@@ -171,7 +171,7 @@ internal static class GalvatraReverseStampFieldReader
         }
 
         var mask = BuildReverseMask(source, x, y, width, height, 150);
-        var component = mask.Components
+        var components = mask.Components
             .Where(component => component.PixelCount >= Math.Max(90, glyphHeight * 3) &&
                 component.Width >= 8 &&
                 component.Height >= Math.Max(24, glyphHeight / 2) &&
@@ -180,12 +180,12 @@ internal static class GalvatraReverseStampFieldReader
             .OrderByDescending(component => component.PixelCount)
             .ToList();
 
-        if (component.Count != 1)
+        if (components.Count != 1)
         {
             return 0;
         }
 
-        var value = component[0];
+        var value = components[0];
         if (value.Width / (double)Math.Max(1, value.Height) > 0.72)
         {
             return 0;

@@ -54,12 +54,12 @@ internal sealed class GalvatraTestimonyExecutionDateExtractor : IDisposable
                 "MMMM d yyyy",
                 System.Globalization.CultureInfo.InvariantCulture,
                 System.Globalization.DateTimeStyles.None,
-                out var executionUtc))
+                out var executionDate))
         {
             return string.Empty;
         }
 
-        return $"GALVATRA EXECUTION DATE={executionUtc:M/d/yyyy}";
+        return $"GALVATRA EXECUTION DATE={executionDate:M/d/yyyy}";
     }
 
     private DateBlock? ReadExecutionBlock(Engine engine, string sourceImage, string detailFolder, int pageNumber, IReadOnlyList<WordBox> words, WordBox testimony, SKBitmap? sharedSource)
@@ -233,9 +233,9 @@ internal sealed class GalvatraTestimonyExecutionDateExtractor : IDisposable
 
         var fontHeight = Math.Max(theWord.Height, dayWord.Height);
         var left = theWord.X + theWord.Width + Math.Max(12, (int)Math.Round(fontHeight * 0.4));
-        var reachedFooter = dayWord.X - Math.Max(24, (int)Math.Round(fontHeight * 0.75));
+        var right = dayWord.X - Math.Max(24, (int)Math.Round(fontHeight * 0.75));
         var top = Math.Max(0, Math.Min(theWord.Y, dayWord.Y) - Math.Max(60, (int)Math.Round(fontHeight * 2.1)));
-        var width = Math.Max(60, reachedFooter - left);
+        var width = Math.Max(60, right - left);
         var height = Math.Min(source.Height - top, Math.Max(120, (int)Math.Round(fontHeight * 3.8)));
         if (left >= source.Width || width <= 0)
         {
