@@ -166,12 +166,12 @@ public sealed class PdfOcrEntryExtractor
         {
             entry.TractDescription = structuredTract;
         }
-        var repeatedCardAcreage = ExtractCorroboratedAcreageFromEvidence(ocrResult.CombinedText);
-        if (!string.IsNullOrWhiteSpace(repeatedCardAcreage) &&
+        var corroboratedAcreage = ExtractCorroboratedAcreageFromEvidence(ocrResult.CombinedText);
+        if (!string.IsNullOrWhiteSpace(corroboratedAcreage) &&
             (string.IsNullOrWhiteSpace(entry.TractDescription) ||
-             PreferStructuredTract(entry.TractDescription, repeatedCardAcreage)))
+             PreferStructuredTract(entry.TractDescription, corroboratedAcreage)))
         {
-            entry.TractDescription = repeatedCardAcreage;
+            entry.TractDescription = corroboratedAcreage;
         }
         entry.AbstractorsNotes = ExtractAbstractorsNotes(text, compact, entry, detailText);
 
@@ -1670,13 +1670,13 @@ public sealed class PdfOcrEntryExtractor
         }
 
         var evidence = new List<string> { "First vendor's lien" };
-        var bothRetainers = Regex.IsMatch(
+        var unitedStatesRetained = Regex.IsMatch(
             fullText,
             @"(?i)\bUnited\s+States\s+of\s+America\b");
         var fhaRetained = Regex.IsMatch(
             fullText,
             @"(?i)\bFarmers\s+Home\s+Administration\b");
-        evidence[0] = bothRetainers && fhaRetained
+        evidence[0] = unitedStatesRetained && fhaRetained
             ? "First vendor's lien retained by the United States of America through the Farmers Home Administration"
             : fhaRetained
                 ? "First vendor's lien retained through the Farmers Home Administration"
@@ -2035,13 +2035,13 @@ public sealed class PdfOcrEntryExtractor
 
     private static int SurnameEvidenceCount(string evidenceText, string candidate)
     {
-        var normalizedCandidate = System.Text.RegularExpressions.Regex.Matches(candidate, "[A-Za-z][A-Za-z'-]{2,}");
-        if (normalizedCandidate.Count == 0)
+        var nameTokens = System.Text.RegularExpressions.Regex.Matches(candidate, "[A-Za-z][A-Za-z'-]{2,}");
+        if (nameTokens.Count == 0)
         {
             return 0;
         }
 
-        var surname = normalizedCandidate[normalizedCandidate.Count - 1].Value;
+        var surname = nameTokens[nameTokens.Count - 1].Value;
         return System.Text.RegularExpressions.Regex.Matches(evidenceText, "(?i)\\b" + System.Text.RegularExpressions.Regex.Escape(surname) + "\\b").Count;
     }
 
@@ -2163,7 +2163,7 @@ public sealed class PdfOcrEntryExtractor
         var observedSurname = currentMatch.Groups["surname"].Value;
         var canonicalInitials = string.Join(" ", initials.Select(ch => ch + "."));
 
-        var spelledFirstVariants = Regex.Matches(
+        var surnameSpellings = Regex.Matches(
                 evidence ?? string.Empty,
                 @"(?i)\b[A-Za-z][A-Za-z'-]{3,}\b")
             .Cast<Match>()
@@ -2174,14 +2174,14 @@ public sealed class PdfOcrEntryExtractor
             .OrderByDescending(item => item.Count)
             .ThenByDescending(item => TokenSimilarity(item.Value, observedSurname))
             .ToList();
-        if (spelledFirstVariants.Count > 0 &&
-            spelledFirstVariants[0].Count >= 2 &&
-            (spelledFirstVariants.Count == 1 ||
-             spelledFirstVariants[0].Count > spelledFirstVariants[1].Count) &&
-            !spelledFirstVariants[0].Value.Equals(observedSurname, StringComparison.OrdinalIgnoreCase))
+        if (surnameSpellings.Count > 0 &&
+            surnameSpellings[0].Count >= 2 &&
+            (surnameSpellings.Count == 1 ||
+             surnameSpellings[0].Count > surnameSpellings[1].Count) &&
+            !surnameSpellings[0].Value.Equals(observedSurname, StringComparison.OrdinalIgnoreCase))
         {
             var promotedSurname = CultureInfo.InvariantCulture.TextInfo.ToTitleCase(
-                spelledFirstVariants[0].Value.ToLowerInvariant());
+                surnameSpellings[0].Value.ToLowerInvariant());
             return canonicalInitials + " " + promotedSurname;
         }
 

@@ -313,7 +313,7 @@ public sealed class PdfOcrProcessor
         }
 
         using var recordingFallbackScope = GalvatraPerformanceTrace.Measure(detailFolder, pageNumber, "recording-fallbacks");
-        var recordingSequenceOverridesLowMemory = false;
+        var certificateTextFirstSucceeded = false;
         using (GalvatraPerformanceTrace.Measure(detailFolder, pageNumber, "recording-certificate-text-first"))
         try
         {
@@ -325,7 +325,7 @@ public sealed class PdfOcrProcessor
             }
 
             var combined = builder.ToString();
-            recordingSequenceOverridesLowMemory =
+            certificateTextFirstSucceeded =
                 combined.Contains("GALVATRA CERT FILED DATE=", StringComparison.OrdinalIgnoreCase) &&
                 combined.Contains("GALVATRA CERT RECORDED DATE=", StringComparison.OrdinalIgnoreCase);
         }
@@ -333,7 +333,7 @@ public sealed class PdfOcrProcessor
         {
             // Continue; certificate-specific passes and the legacy passes will still run.
         }
-        if (recordingSequenceOverridesLowMemory)
+        if (certificateTextFirstSucceeded)
         {
             return PdfOcrTextCleaner.CleanRawOcr(builder.ToString());
         }
