@@ -71,7 +71,7 @@ internal sealed partial class GalvatraHistoricDeedFormExtractor : IDisposable
 
             try
             {
-                RapidOcrResult detected = GetLocalizedOcr().Detect(detectorInput, options, CancellationToken.None);
+                OcrResult detected = GetLocalizedOcr().Detect(detectorInput, options, CancellationToken.None);
                 foreach (TextBlock block in detected.TextBlocks)
                 {
                     if (block.BoxPoints is not { Length: > 0 })

@@ -271,7 +271,7 @@ internal sealed partial class GalvatraHistoricDeedFormExtractor : IDisposable
             MinHeight = 4,
             LimitSideLen = detectorSide
         };
-        RapidOcrResult result = GetLocalizedOcr().Detect(input, options,
+        OcrResult result = GetLocalizedOcr().Detect(input, options,
             CancellationToken.None);
         foreach (TextBlock? block in result.TextBlocks)
         {
