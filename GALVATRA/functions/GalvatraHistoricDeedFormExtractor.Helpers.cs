@@ -242,23 +242,6 @@ internal sealed partial class GalvatraHistoricDeedFormExtractor : IDisposable
         return clean.Length >= 3 && Similar(clean, target, tolerance);
     }
 
-    private static string NormalizeDateWord(WordBox word)
-    {
-        return Regex.Replace(word.Text ?? string.Empty, "[^A-Za-z]", string.Empty).ToUpperInvariant();
-    }
-
-    private static bool IsNearDateWord(WordBox word, string target, int tolerance)
-    {
-        string clean = NormalizeDateWord(word);
-        return clean.Length >= 3 && Similar(clean, target, tolerance);
-    }
-
-    private static bool OnSameDateLine(WordBox left, WordBox right)
-    {
-        int maximumGap = Math.Max(45, Math.Max(left.Height, right.Height) * 2);
-        return Math.Abs((left.Y + left.Height / 2) - (right.Y + right.Height / 2)) <= maximumGap;
-    }
-
     private void DetectLocalizedRows(SKBitmap input, int originX, int originY, int variant, int detectorSide, SKBitmap source, List<ManuscriptRow> rows, double mapScaleX = 1.0, double mapScaleY = 1.0)
     {
         var options = new RapidOcrOptions
@@ -333,23 +316,6 @@ internal sealed partial class GalvatraHistoricDeedFormExtractor : IDisposable
         return lines;
     }
 
-    private static string NormalizeRecorderWord(WordBox w) =>
-        Regex.Replace(w.Text ?? string.Empty, "[^A-Za-z]", string.Empty).ToUpperInvariant();
-
-    private static bool IsRecordWord(WordBox word)
-    {
-        string clean = NormalizeRecorderWord(word);
-        return clean.Length > 0 && (Similar(clean, "RECORD", 2) ||
-            clean.EndsWith("RECORD", StringComparison.Ordinal) ||
-            (clean.Length >= 7 && Similar(clean, "RECORDED", 2)));
-    }
-
-    private static bool OnSameRecorderLine(WordBox left, WordBox right)
-    {
-        int maximumGap = Math.Max(45, Math.Max(left.Height, right.Height) * 2);
-        return Math.Abs((left.Y + left.Height / 2) - (right.Y + right.Height / 2)) <= maximumGap;
-    }
-
     private static bool IsRecordLabelWord(WordBox word)
     {
         string clean = Regex.Replace(word.Text ?? string.Empty, "[^A-Za-z]", string.Empty).ToUpperInvariant();
@@ -358,12 +324,6 @@ internal sealed partial class GalvatraHistoricDeedFormExtractor : IDisposable
         return Similar(clean, "RECORD", 2) ||
                clean.EndsWith("RECORD", StringComparison.Ordinal) ||
                (clean.Length >= 7 && Similar(clean, "RECORDED", 2));
-    }
-
-    private static bool OnSameRecordLabelLine(WordBox left, WordBox right)
-    {
-        int maximumGap = Math.Max(45, Math.Max(left.Height, right.Height) * 2);
-        return Math.Abs((left.Y + left.Height / 2) - (right.Y + right.Height / 2)) <= maximumGap;
     }
 
     internal static void AddSupport(Dictionary<int, HashSet<string>> support, int? value, string source)
