@@ -85,18 +85,18 @@ internal sealed partial class GalvatraHistoricDeedFormExtractor : IDisposable
             return true;
 
         var hasKnowPresentsGrant = LooksLikeTemplateAOpening(source, words);
-        var hasPresentsFrance = LooksLikeTemplateBOpening(source, words);
+        var hasPresentsDollars = LooksLikeTemplateBOpening(source, words);
 
         if (GalvatraRuntimeTuning.LowMemoryMode)
         {
-            if (hasPresentsFrance && TryResolveIdentityTemplateB(source, out grantor, out grantee))
+            if (hasPresentsDollars && TryResolveIdentityTemplateB(source, out grantor, out grantee))
                 return true;
             if (hasKnowPresentsGrant && TryResolveIdentityTemplateA(source, out grantor, out grantee))
                 return true;
             return false;
         }
 
-        if (hasPresentsFrance)
+        if (hasPresentsDollars)
         {
             if (TryResolveIdentityTemplateB(source, out grantor, out grantee))
                 return true;
@@ -161,7 +161,7 @@ internal sealed partial class GalvatraHistoricDeedFormExtractor : IDisposable
             w.Y < source.Height * 0.11 &&
             w.X > source.Width * 0.50 &&
             Similar(w.Text, "PRESENTS", 2));
-        var hasBy = words.Any(w =>
+        var hasThat = words.Any(w =>
             w.Y > source.Height * 0.06 && w.Y < source.Height * 0.14 &&
             w.X < source.Width * 0.35 &&
             Similar(w.Text, "THAT", 1));
@@ -169,7 +169,7 @@ internal sealed partial class GalvatraHistoricDeedFormExtractor : IDisposable
             w.Y > source.Height * 0.10 && w.Y < source.Height * 0.18 &&
             w.X > source.Width * 0.58 &&
             Similar(w.Text, "DOLLARS", 2));
-        return hasHeader && hasBy && hasDollars;
+        return hasHeader && hasThat && hasDollars;
     }
 
     private static bool LooksLikeTwoGrantorOpeningTemplate(SKBitmap source, IReadOnlyList<WordBox> words)
@@ -240,13 +240,13 @@ internal sealed partial class GalvatraHistoricDeedFormExtractor : IDisposable
         if (presents is null)
             return false;
 
-        var by = words
+        var that = words
             .Where(w => w.Y >= presents.Y && w.Y <= presents.Y + source.Height * 0.06)
             .Where(w => w.X < source.Width * 0.35)
             .Where(w => Similar(w.Text, "THAT", 1))
             .OrderBy(w => Math.Abs(w.Y - presents.Y))
             .FirstOrDefault();
-        if (by is null)
+        if (that is null)
             return false;
 
         var said = words
@@ -265,25 +265,25 @@ internal sealed partial class GalvatraHistoricDeedFormExtractor : IDisposable
         if (said is null)
             return false;
 
-        var openingLeft = Math.Clamp(by.X - (int)Math.Round(source.Width * 0.042), 0, source.Width - 2);
-        var openingTop = Math.Clamp(by.Y - (int)Math.Round(source.Height * 0.015), 0, source.Height - 2);
+        var openingLeft = Math.Clamp(that.X - (int)Math.Round(source.Width * 0.042), 0, source.Width - 2);
+        var openingTop = Math.Clamp(that.Y - (int)Math.Round(source.Height * 0.015), 0, source.Height - 2);
         var openingRight = Math.Clamp(Math.Max(presents.X + presents.Width + (int)Math.Round(source.Width * 0.08), (int)Math.Round(source.Width * 0.78)), openingLeft + 120, source.Width);
         var openingBottom = Math.Min(source.Height, openingTop + (int)Math.Round(source.Height * 0.044));
 
-        var grantorLeft = Math.Clamp(by.X - (int)Math.Round(source.Width * 0.021), 0, source.Width - 2);
-        var grantorTop = Math.Clamp(by.Y - (int)Math.Round(source.Height * 0.011), 0, source.Height - 2);
+        var grantorLeft = Math.Clamp(that.X - (int)Math.Round(source.Width * 0.021), 0, source.Width - 2);
+        var grantorTop = Math.Clamp(that.Y - (int)Math.Round(source.Height * 0.011), 0, source.Height - 2);
         var grantorRight = Math.Clamp((int)Math.Round(source.Width * 0.765), grantorLeft + 120, source.Width);
         var grantorBottom = Math.Min(source.Height, grantorTop + (int)Math.Round(source.Height * 0.036));
 
         var openingRect = new Rect(openingLeft, openingTop, openingRight - openingLeft, Math.Max(80, openingBottom - openingTop));
         var grantorRect = new Rect(grantorLeft, grantorTop, grantorRight - grantorLeft, Math.Max(70, grantorBottom - grantorTop));
 
-        var labelLeft = Math.Clamp(by.X - (int)Math.Round(source.Width * 0.021), 0, source.Width - 2);
+        var labelLeft = Math.Clamp(that.X - (int)Math.Round(source.Width * 0.021), 0, source.Width - 2);
         var labelTop = Math.Clamp(said.Y + (int)Math.Round(source.Height * 0.0025), 0, source.Height - 2);
         var labelRight = Math.Clamp((int)Math.Round(source.Width * 0.224), 120, source.Width - labelLeft);
         var labelBottom = Math.Clamp((int)Math.Round(source.Height * 0.026), 65, source.Height - labelTop);
 
-        var nameLeft = Math.Clamp(by.X - (int)Math.Round(source.Width * 0.015), 0, source.Width - 2);
+        var nameLeft = Math.Clamp(that.X - (int)Math.Round(source.Width * 0.015), 0, source.Width - 2);
         var nameTop = Math.Clamp(said.Y + (int)Math.Round(source.Height * 0.0036), 0, source.Height - 2);
         var nameRight = Math.Clamp((int)Math.Round(source.Width * 0.206), 120, source.Width - nameLeft);
         var nameBottom = Math.Clamp((int)Math.Round(source.Height * 0.024), 60, source.Height - nameTop);
@@ -302,9 +302,9 @@ internal sealed partial class GalvatraHistoricDeedFormExtractor : IDisposable
             return false;
 
         var granteePlaceRect = new Rect(
-            Math.Clamp(by.X - (int)Math.Round(source.Width * 0.042), 0, source.Width - 2),
+            Math.Clamp(that.X - (int)Math.Round(source.Width * 0.042), 0, source.Width - 2),
             Math.Clamp(said.Y + (int)Math.Round(source.Height * 0.0048), 0, source.Height - 2),
-            Math.Clamp((int)Math.Round(source.Width * 0.309), 160, source.Width - Math.Clamp(by.X - (int)Math.Round(source.Width * 0.042), 0, source.Width - 2)),
+            Math.Clamp((int)Math.Round(source.Width * 0.309), 160, source.Width - Math.Clamp(that.X - (int)Math.Round(source.Width * 0.042), 0, source.Width - 2)),
             Math.Clamp((int)Math.Round(source.Height * 0.027), 65, source.Height - Math.Clamp(said.Y + (int)Math.Round(source.Height * 0.0048), 0, source.Height - 2)));
 
         if (!HistoricModelCorroboratesIdentitySurname(source, grantorRect, potentialGrantor) ||

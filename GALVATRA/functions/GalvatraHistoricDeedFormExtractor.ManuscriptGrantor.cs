@@ -39,8 +39,8 @@ namespace GallaLor.functions
                 var sanitizedMatches = rows
                     .Select(r =>
                     {
-                        return TryMatchIdentityRow(r.Text, candidate.First, candidate.Last, out var by, out var ch)
-                            ? new { Row = r, Distance = by, ExactLast = ch }
+                        return TryMatchIdentityRow(r.Text, candidate.First, candidate.Last, out var distance, out var exactLast)
+                            ? new { Row = r, Distance = distance, ExactLast = exactLast }
                             : null;
                     })
                     .Where(v => v != null)

@@ -91,8 +91,8 @@ namespace GallaLor.functions
                     .Where(m => Distance(m.First, consensusFirst) <= 1)
                     .ToList();
                 if (consensusRows.Count < 3) continue;
-                var mediumRows = CountMentionLines(consensusRows.Where(m => Distance(m.First, consensusFirst) == 0));
-                if (mediumRows < 2) continue;
+                var exactFirstNameRows = CountMentionLines(consensusRows.Where(m => Distance(m.First, consensusFirst) == 0));
+                if (exactFirstNameRows < 2) continue;
                 var totalScore = consensusRows.Sum(m => Distance(m.First, consensusFirst) + Distance(m.Last, seed.Last));
                 var acceptedHeadTop = consensusRows
                     .Where(m => m.Score >= 0.60 && m.Score <= 0.75 && m.Y >= sourceHeight * 0.55)
@@ -104,7 +104,7 @@ namespace GallaLor.functions
                     string.Empty,
                     TitleIdentity(seed.Last),
                     consensusRows.Count,
-                    mediumRows,
+                    exactFirstNameRows,
                     totalScore,
                     acceptedHeadTop);
                 return true;

@@ -308,13 +308,13 @@ internal sealed partial class GalvatraHistoricDeedFormExtractor : IDisposable
             }
         }
 
-        var manuscriptDayYears = raw.Where(r => r.Y >= source.Height * 0.82 && r.Y <= source.Height * 0.9)
+        var manuscriptInitialedNameRows = raw.Where(r => r.Y >= source.Height * 0.82 && r.Y <= source.Height * 0.9)
             .Where(r => Regex.IsMatch(r.Text ?? string.Empty, @"(?i)\b[A-Za-z]{3,}\s+[A-Za-z]\.?\s+[A-Za-z]{3,}\b"))
             .GroupBy(r => new { r.Variant, Band = r.Y / 55 })
             .Select(g => g.OrderByDescending(r => r.Score).First())
             .OrderByDescending(r => r.Score)
             .Take(4);
-        foreach (var row in manuscriptDayYears)
+        foreach (var row in manuscriptInitialedNameRows)
         {
             try
             {

@@ -399,24 +399,24 @@ namespace GallaLor.functions
                 return false;
             }
 
-            bool resolvedYear = TryGetConsensus(yearVotes, 2, out int yvYear, out _);
+            bool resolvedYear = TryGetConsensus(yearVotes, 2, out int votedYear, out _);
             if (!resolvedYear && label.Equals("FILED", StringComparison.OrdinalIgnoreCase) && corroboratingDate.HasValue)
             {
                 if (yearVotes.TryGetValue(corroboratingDate.Value.Year, out var voters) && voters.Count >= 1)
                 {
-                    yvYear = corroboratingDate.Value.Year;
+                    votedYear = corroboratingDate.Value.Year;
                     resolvedYear = true;
                 }
             }
 
-            if (!resolvedYear || yvYear < 1700 || yvYear > DateTime.Now.Year + 1)
+            if (!resolvedYear || votedYear < 1700 || votedYear > DateTime.Now.Year + 1)
             {
                 return false;
             }
 
             try
             {
-                date = new DateTime(yvYear, resolvedMonth, resolvedDay);
+                date = new DateTime(votedYear, resolvedMonth, resolvedDay);
                 return true;
             }
             catch

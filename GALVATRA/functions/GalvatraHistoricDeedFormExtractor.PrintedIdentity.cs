@@ -77,7 +77,7 @@ internal sealed partial class GalvatraHistoricDeedFormExtractor : IDisposable
                     NormalizeHistoricOcrText(w.Text.TrimEnd('.')),
                     token.Word,
                     allowance)
-                && WhollyNonMutationAdjacent(source, w));
+                && IsInsidePageBody(source, w));
             if (GalvatraRuntimeTuning.LowMemoryMode)
                 firstMatches = firstMatches.Take(1);
             foreach (var firstMatch in firstMatches)

@@ -38,8 +38,8 @@ internal sealed partial class GalvatraHistoricDeedFormExtractor : IDisposable
                     }
                 }
 
-                var grantor = Recognize(engine, path, PageSegMode.SingleLine);
-                if (grantor.Length >= 2) readings.Add(new Reading(grantor, "tess", variant, tag));
+                var singleLine = Recognize(engine, path, PageSegMode.SingleLine);
+                if (singleLine.Length >= 2) readings.Add(new Reading(singleLine, "tess", variant, tag));
                 var row = Recognize(engine, path, PageSegMode.SparseText);
                 if (row.Length >= 2) readings.Add(new Reading(row, "tess", variant, tag));
                 if (!GalvatraRuntimeTuning.LowMemoryMode)

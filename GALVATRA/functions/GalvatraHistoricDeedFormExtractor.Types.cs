@@ -162,7 +162,7 @@ internal sealed partial class GalvatraHistoricDeedFormExtractor : IDisposable
         new((text ?? string.Empty).Select(c => c switch { '0' => 'O', '1' or '|' => 'I', '5' => 'S', '8' => 'B', _ => c }).ToArray());
 
     // The word lies wholly inside the page body, away from the margins that carry marginal notes and stamps.
-    private static bool WhollyNonMutationAdjacent(SKBitmap source, WordBox word) =>
+    private static bool IsInsidePageBody(SKBitmap source, WordBox word) =>
         word.X >= source.Width * 0.04 && word.X + word.Width <= source.Width * 0.96 &&
         word.Y >= source.Height * 0.02 && word.Y + word.Height <= source.Height * 0.98;
 }
