@@ -49,7 +49,7 @@ namespace GallaLor.functions
                     skipped=true;
                 }
             }
-            if(o.Count<3 || o[0]!=(char?)'1' || o[1] is not ('7' or '8' or '9'))return null;
+            if(o.Count<3 || o[0]!='1' || o[1] is not ('7' or '8' or '9'))return null;
             while(o.Count<4)o.Add(null); return o.Take(4).ToArray();
         }
         private static bool LooksLikeHistoricDeedText(string text)

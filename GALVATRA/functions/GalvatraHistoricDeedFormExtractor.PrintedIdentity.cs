@@ -80,9 +80,8 @@ internal sealed partial class GalvatraHistoricDeedFormExtractor : IDisposable
                 && IsInsidePageBody(source, w));
             if (GalvatraRuntimeTuning.LowMemoryMode)
                 firstMatches = firstMatches.Take(1);
-            foreach (var firstMatch in firstMatches)
+            foreach (var surnameBox in firstMatches)
             {
-                var surnameBox = firstMatch;
                 var surnameCenter = surnameBox.Y + surnameBox.Height / 2;
                 var yTolerance = Math.Max(18, surnameBox.Height);
                 var rowMembers = words
