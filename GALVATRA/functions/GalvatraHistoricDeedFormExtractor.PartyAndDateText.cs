@@ -1,5 +1,3 @@
-using GallaLor.Shared;
-
 using PDFtoImage;
 
 using RapidOcrNet;
