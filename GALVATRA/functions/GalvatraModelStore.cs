@@ -3,7 +3,7 @@ using System.Text.Json;
 namespace GallaLor.functions
 {
     /// <summary>
-    /// Centralised access to Program2Flowchart model files. When no version has been
+    /// Centralised access to GALVATRA model files. When no version has been
     /// downloaded yet, paths intentionally resolve to the application bundle.
     /// </summary>
     public static class GalvatraModelStore

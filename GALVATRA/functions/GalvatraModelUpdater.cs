@@ -6,7 +6,7 @@ using System.Text.Json;
 namespace GallaLor.functions
 {
     /// <summary>
-    /// Downloads, verifies, extracts and atomically activates a Program2Flowchart model package.
+    /// Downloads, verifies, extracts and atomically activates a GALVATRA model package.
     /// The installed application never mutates its bundled model files.
     /// </summary>
     public sealed class GalvatraModelUpdater : IDisposable
