@@ -18,7 +18,7 @@ namespace GallaLor
 
             using (var workbook = new XLWorkbook())
             {
-                var worksheet = workbook.Worksheets.Add("Runsheet 1018-103 55.00 ac");
+                var worksheet = workbook.Worksheets.Add("Runsheet");
 
                 WriteHeaders(worksheet);
                 ApplySheetLayout(worksheet);

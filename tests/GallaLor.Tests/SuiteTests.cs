@@ -19,7 +19,7 @@ public class SuiteTests
         new RunsheetWriter().WriteRunsheet(path, entries);
 
         using var workbook = new XLWorkbook(path);
-        var sheet = workbook.Worksheet(1);
+        var sheet = workbook.Worksheet("Runsheet");
         Assert.Equal(15, sheet.Row(1).CellsUsed().Count());
         Assert.Equal("Abstractor's Notes", sheet.Cell(1, 15).GetString());
         // entries start on row 3, one row each
