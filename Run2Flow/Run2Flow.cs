@@ -104,8 +104,11 @@ namespace GallaLor
                 return;
             }
 
+            _isProcessing = true;
+
             if (!await GallaLorLicenseIdentity.EnsureLicenseAllowedForProductAsync("R2F"))
             {
+                _isProcessing = false;
                 MessageBox.Show(this, "Run2Flow is not available for this license.\n\nPlease verify that the Run2Flow add-on is active on your GallaLor account, then refresh your license.", "Run2Flow License Required", MessageBoxButtons.OK, MessageBoxIcon.Warning);
                 RefreshLicensedState();
                 return;
@@ -113,6 +116,7 @@ namespace GallaLor
 
             if (string.IsNullOrWhiteSpace(runsheetPathTextBox.Text))
             {
+                _isProcessing = false;
                 MessageBox.Show(this, "Please select a GallaLor runsheet first.", "Missing Runsheet", MessageBoxButtons.OK, MessageBoxIcon.Warning);
                 return;
             }
@@ -121,6 +125,7 @@ namespace GallaLor
 
             if (!File.Exists(inputFilePath))
             {
+                _isProcessing = false;
                 MessageBox.Show(this, "The selected runsheet does not exist.", "File Not Found", MessageBoxButtons.OK, MessageBoxIcon.Error);
                 return;
             }
@@ -129,6 +134,7 @@ namespace GallaLor
 
             if (string.IsNullOrWhiteSpace(savePath))
             {
+                _isProcessing = false;
                 return;
             }
 
