@@ -437,6 +437,7 @@ public static class GallaLorStorage
         if (!GetSettingBool("EnablePortalUpload", true))
         {
             MarkRunSheetUploadFailed(runSheetId, "Portal upload disabled in settings.");
+            QueuePendingUpload(runSheetId, "Portal upload disabled in settings.");
 
             return new ProcessingResult
             {

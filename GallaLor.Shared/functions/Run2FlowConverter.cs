@@ -201,7 +201,7 @@ public sealed class Run2FlowConverter
             {
                 try
                 {
-                    outputWorkbook.Close(true);
+                    outputWorkbook.Close(false);
                 }
                 catch
                 {
@@ -1009,7 +1009,7 @@ public sealed class Run2FlowConverter
             landmanTextBoxText += Environment.NewLine + dateRange;
         }
 
-        var mainBoxes = allBoxes.Where(b => b.Left >= 295).ToList();
+        var mainBoxes = allBoxes.Where(b => b.Left >= 295 && b.Left < BranchBoxRight).ToList();
         var top = allBoxes.Count == 0
             ? PageTop + 88f
             : mainBoxes.Max(b => b.Top + b.Height) + MainVerticalGap;
@@ -1017,7 +1017,7 @@ public sealed class Run2FlowConverter
         var landmanSize = CalculateBoxSize(landmanTextBoxText, LandmanBoxWidth, LandmanBoxMinHeight, BoxMaxHeight, compact: true);
         var box = AddTextBoxLateBound(worksheet, landmanTextBoxText, MainBoxLeft, top, LandmanBoxWidth, landmanSize.Height, BoxStyle.Landman);
 
-        var previousMain = allBoxes.Where(b => b.Left >= 295).OrderByDescending(b => b.Top).FirstOrDefault();
+        var previousMain = allBoxes.Where(b => b.Left >= 295 && b.Left < BranchBoxRight).OrderByDescending(b => b.Top).FirstOrDefault();
         if (previousMain != null)
         {
             DrawLineLateBound(

@@ -54,6 +54,7 @@ public class Run2FlowConverterTests
                 new[] { "Mineral Deed", "3/9/1921", "15", "2", "Mary Jones", "Acme Oil Company", "" },
                 new[] { "Affidavit of Heirship", "6/1/1930", "20", "7", "Paul Brown", "Ann Brown", "PARENT=15-2" },
                 new[] { "Probate", "6/1/1931", "21", "8", "Carl White", "Eve White", "" },
+                new[] { "Release", "7/2/1935", "22", "9", "Lee Gray", "Tom Green", "PARENT=15-2" },
             };
             for (var r = 0; r < rows.Length; r++)
                 for (var c = 0; c < rows[r].Length; c++)
@@ -64,10 +65,14 @@ public class Run2FlowConverterTests
 
         var (texts, arrows, _, _) = ConvertAndRead(input, folder);
 
-        Assert.Equal(6, texts.Count);
+        Assert.Equal(7, texts.Count);
         Assert.Contains(texts, t => t.StartsWith("20-7\nAffidavit of Heirship"));
         Assert.Contains(texts, t => t.StartsWith("REVIEW - LINK NOT PROVEN\n21000-8\nProbate"));
-        Assert.Equal(3, arrows.Count); // main chain, linked branch, landman; none to the unproven branch
+        Assert.Equal(4, arrows.Count); // main chain, two linked branches, landman; none to the unproven branch
+        // The landman arrow comes straight down from the last main-chain box, not from the right-hand branch boxes beside it.
+        using var document = SpreadsheetDocument.Open(Path.Combine(folder, "flowchart.xlsx"), false);
+        var landmanArrow = document.WorkbookPart!.WorksheetParts.Single().DrawingsPart!.WorksheetDrawing.Descendants<Xdr.ConnectionShape>().Last();
+        Assert.Equal((427.5, 0), (landmanArrow.Descendants<A.Offset>().Single().X!.Value / 12700.0, landmanArrow.Descendants<A.Extents>().Single().Cx!.Value));
     }
 
     [Fact]

@@ -92,6 +92,10 @@ public sealed class SyncServiceTests(PortalStandIn portal)
     public async Task Queued_upload_and_telemetry_reach_the_portal_and_leave_the_queue()
     {
         var (input, runsheet, runSheetId) = await QueueUploadAsync();
+        // Processed while portal upload is off: it stays queued and is sent once upload is on again.
+        GallaLorStorage.SaveSetting("EnablePortalUpload", "false");
+        var (_, _, heldRunSheetId) = await QueueUploadAsync();
+        GallaLorStorage.SaveSetting("EnablePortalUpload", "true");
         var eventName = "test event " + Guid.NewGuid();
         GallaLorStorage.SaveSetting("UploadOriginalFileName", "false");
         await GallaLorStorage.RecordTelemetryAndSyncAsync("test_event", eventName, sourceFileName: "Smith tract.xlsx");
@@ -105,6 +109,7 @@ public sealed class SyncServiceTests(PortalStandIn portal)
         Assert.Contains("Mary Jones", File.ReadAllText(Path.Combine(upload, "payload.json")));
         Assert.Equal(0L, Scalar($"SELECT COUNT(*) FROM PendingUploads WHERE RunSheetId = {runSheetId}"));
         Assert.Equal(0L, Scalar($"SELECT COUNT(*) FROM RunSheets WHERE Id = {runSheetId}"));
+        Assert.NotNull(UploadOf(heldRunSheetId));
         // The original file name stays out of telemetry while its upload setting is off.
         Assert.NotNull(portal.Received("telemetry", p => p.GetProperty("event_name").GetString() == eventName && p.GetProperty("source_file_name").GetString() == ""));
         Assert.Equal(0L, Scalar($"SELECT COUNT(*) FROM PendingTelemetry WHERE PayloadJson LIKE '%{eventName}%'"));
