@@ -31,13 +31,13 @@ internal sealed class GalvatraClassicRecordingStampExtractor : IDisposable
     return
     [
       $"GALVATRA STAMP FILED DAY={filedDate.Value.Day}",
-      $"GALVATRA STAMP FILED MONTH={filedDate.Value:MMMM}",
+      FormattableString.Invariant($"GALVATRA STAMP FILED MONTH={filedDate.Value:MMMM}"),
       $"GALVATRA STAMP FILED YEAR={filedDate.Value.Year}",
-      $"GALVATRA STAMP FILED DATE={filedDate.Value:M/d/yyyy}",
+      FormattableString.Invariant($"GALVATRA STAMP FILED DATE={filedDate.Value:M/d/yyyy}"),
       $"GALVATRA STAMP RECORDED DAY={recordedDate.Value.Day}",
-      $"GALVATRA STAMP RECORDED MONTH={recordedDate.Value:MMMM}",
+      FormattableString.Invariant($"GALVATRA STAMP RECORDED MONTH={recordedDate.Value:MMMM}"),
       $"GALVATRA STAMP RECORDED YEAR={recordedDate.Value.Year}",
-      $"GALVATRA STAMP RECORDED DATE={recordedDate.Value:M/d/yyyy}",
+      FormattableString.Invariant($"GALVATRA STAMP RECORDED DATE={recordedDate.Value:M/d/yyyy}"),
     ];
   }
 

@@ -68,7 +68,7 @@ internal sealed class GalvatraExecutionDateExtractor : IDisposable
         if (!DateTime.TryParseExact($"{month} {day} {year}", "MMMM d yyyy", CultureInfo.InvariantCulture, DateTimeStyles.None, out var executionDate))
             return string.Empty;
 
-        return $"GALVATRA EXECUTION DATE={executionDate:M/d/yyyy}";
+        return FormattableString.Invariant($"GALVATRA EXECUTION DATE={executionDate:M/d/yyyy}");
     }
 
     private bool TryReadLocalMonthAndYear(

@@ -45,7 +45,7 @@ namespace GallaLor.functions
                 lines.Add("GALVATRA HISTORIC TRACT=" + landMeasure);
 
             if (TryResolveManuscriptExecutionDate(combinedRows, out DateTime executionDate))
-                lines.Add($"GALVATRA HISTORIC EXECUTION DATE={executionDate:M/d/yyyy}");
+                lines.Add(FormattableString.Invariant($"GALVATRA HISTORIC EXECUTION DATE={executionDate:M/d/yyyy}"));
 
             if (TryResolveManuscriptGrantor(combinedRows, source.Width, source.Height, out string grantor))
                 lines.Add("GALVATRA HISTORIC GRANTOR=" + grantor);

@@ -217,7 +217,7 @@ namespace GallaLor.functions
             }
 
             if (!results.Any(r => r.StartsWith("GALVATRA HISTORIC GRANTEE=", StringComparison.Ordinal)) &&
-                LooksSupportedParty(staleGrantee) && !NeedsBroadGranteeFallback(staleGrantee))
+                LooksSupportedParty(staleGrantee))
             {
                 results.Add($"GALVATRA HISTORIC GRANTEE={staleGrantee}");
             }
@@ -238,7 +238,7 @@ namespace GallaLor.functions
                 TryResolveHistoricExecutionDateWithDateModel(
                     engine, source, words, detailFolder, pageNumber,
                     out executionDate))
-                results.Add($"GALVATRA HISTORIC EXECUTION DATE={executionDate:M/d/yyyy}");
+                results.Add(FormattableString.Invariant($"GALVATRA HISTORIC EXECUTION DATE={executionDate:M/d/yyyy}"));
 
             var footerBand = new Rect(0, (int)Math.Round(source.Height * 0.750), source.Width, (int)Math.Round(source.Height * 0.235));
             var footerReadings = new List<Reading>(ReadRegionCandidates(
@@ -270,17 +270,17 @@ namespace GallaLor.functions
             }
 
             if (filedDateResolved)
-                results.Add($"GALVATRA HISTORIC FILED DATE={filedDate:M/d/yyyy}");
+                results.Add(FormattableString.Invariant($"GALVATRA HISTORIC FILED DATE={filedDate:M/d/yyyy}"));
             else if (TryResolveHistoricFiledDateWithDateModel(
                     source,
                     words,
                     detailFolder,
                     pageNumber,
                     out var modelFiledDate))
-                results.Add($"GALVATRA HISTORIC FILED DATE={modelFiledDate:M/d/yyyy}");
+                results.Add(FormattableString.Invariant($"GALVATRA HISTORIC FILED DATE={modelFiledDate:M/d/yyyy}"));
 
             if (TryResolveHistoricLabeledDateConsensus(footerReadings, "RECORDED", null, out var recordedDate))
-                results.Add($"GALVATRA HISTORIC RECORDED DATE={recordedDate:M/d/yyyy}");
+                results.Add(FormattableString.Invariant($"GALVATRA HISTORIC RECORDED DATE={recordedDate:M/d/yyyy}"));
 
             var footerCountyResolved = TryResolveHistoricCounty(footerReadings, out var county);
             if (!footerCountyResolved &&

@@ -28,13 +28,13 @@ internal static class GalvatraRecordationCertificateExtractor
         if (TryExtractFiledFromText(pageText, out var filedDate)
             || TryExtractExplicitClerkDateFromText(pageText, filedDate: true, out filedDate))
         {
-            markers.Add($"GALVATRA CERT FILED DATE={filedDate:M/d/yyyy}");
+            markers.Add(FormattableString.Invariant($"GALVATRA CERT FILED DATE={filedDate:M/d/yyyy}"));
         }
 
         if (TryExtractExplicitClerkDateFromText(pageText, filedDate: false, out var recordedDate)
             || TryExtractRecordedFromImage(engine, sourceImage, detailFolder, pageNumber, sharedSource, out recordedDate))
         {
-            markers.Add($"GALVATRA CERT RECORDED DATE={recordedDate:M/d/yyyy}");
+            markers.Add(FormattableString.Invariant($"GALVATRA CERT RECORDED DATE={recordedDate:M/d/yyyy}"));
         }
 
         return markers;

@@ -859,9 +859,9 @@ namespace GallaLor.functions
             }
 
             evidence.Add($"GALVATRA STAMP {label} DAY={date.Day}");
-            evidence.Add($"GALVATRA STAMP {label} MONTH={date:MMMM}");
+            evidence.Add(FormattableString.Invariant($"GALVATRA STAMP {label} MONTH={date:MMMM}"));
             evidence.Add($"GALVATRA STAMP {label} YEAR={date.Year}");
-            evidence.Add($"GALVATRA STAMP {label} DATE={date:M/d/yyyy}");
+            evidence.Add(FormattableString.Invariant($"GALVATRA STAMP {label} DATE={date:M/d/yyyy}"));
         }
 
         private static List<StampWord> ReadWords(TesseractOCR.Engine engine, string imagePath)

@@ -59,7 +59,7 @@ internal sealed class GalvatraTestimonyExecutionDateExtractor : IDisposable
             return string.Empty;
         }
 
-        return $"GALVATRA EXECUTION DATE={executionDate:M/d/yyyy}";
+        return FormattableString.Invariant($"GALVATRA EXECUTION DATE={executionDate:M/d/yyyy}");
     }
 
     private DateBlock? ReadExecutionBlock(Engine engine, string sourceImage, string detailFolder, int pageNumber, IReadOnlyList<WordBox> words, WordBox testimony, SKBitmap? sharedSource)
