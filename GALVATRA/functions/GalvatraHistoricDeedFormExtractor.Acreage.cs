@@ -384,13 +384,13 @@ internal sealed partial class GalvatraHistoricDeedFormExtractor : IDisposable
             int decimalLeft = row.X + (int)Math.Round(row.Width * 0.10);
             int decimalWidth = (int)Math.Round(row.Width * 0.88);
             decimalLeft = Math.Clamp(decimalLeft, 0, source.Width - 2);
-            decimalWidth = Math.Clamp(decimalWidth, 220, source.Width - decimalLeft);
+            decimalWidth = Math.Min(Math.Max(decimalWidth, 220), source.Width - decimalLeft);
             rereads.Add(new Rect(decimalLeft, expandedTop, decimalWidth, expandedBottom - expandedTop));
 
             int compactLeft = row.X + (int)Math.Round(row.Width * 0.095);
             int compactWidth = (int)Math.Round(row.Width * 0.90);
             compactLeft = Math.Clamp(compactLeft, 0, source.Width - 2);
-            compactWidth = Math.Clamp(compactWidth, 220, source.Width - compactLeft);
+            compactWidth = Math.Min(Math.Max(compactWidth, 220), source.Width - compactLeft);
             int compactTop = Math.Max(0, row.Y - 50);
             int compactBottom = Math.Min(source.Height, row.Y + row.Height + 20);
             rereads.Add(new Rect(compactLeft, compactTop, compactWidth, compactBottom - compactTop));

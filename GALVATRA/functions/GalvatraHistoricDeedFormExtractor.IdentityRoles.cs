@@ -112,7 +112,10 @@ internal sealed partial class GalvatraHistoricDeedFormExtractor : IDisposable
         }
 
         if (!hasKnowPresentsTwoGrantors && TryResolveTwoGrantorOpeningIdentity(source, out grantor))
+        {
+            grantee = string.Empty;
             return true;
+        }
         return false;
     }
 

@@ -115,7 +115,7 @@ internal sealed partial class GalvatraHistoricDeedFormExtractor : IDisposable
         var top = Math.Clamp(marker.Y - Math.Max(20, marker.Height / 2), 0, source.Height - 2);
         var right = Math.Clamp((int)Math.Round(source.Width * 0.985), left + 80, source.Width);
         var bottom = Math.Min(source.Height, marker.Y + Math.Max(130, marker.Height * 3));
-        return new Rect(left, top, right - left, Math.Clamp(bottom - top, 100, source.Height - top));
+        return new Rect(left, top, right - left, Math.Min(Math.Max(bottom - top, 100), source.Height - top));
     }
 
     private static Rect? BuildFooterFiledDateLineBand(SKBitmap source, IReadOnlyList<WordBox> words)
@@ -206,6 +206,6 @@ internal sealed partial class GalvatraHistoricDeedFormExtractor : IDisposable
 
         var top = Math.Clamp(labelDate.Y - Math.Max(70, labelDate.Height * 3), 0, source.Height - 2);
         var bottomY = Math.Min(source.Height, labelDate.Y + Math.Max(130, labelDate.Height * 5));
-        return new Rect((int)(source.Width * 0.03), top, (int)(source.Width * 0.94), Math.Clamp(bottomY - top, 120, source.Height - top));
+        return new Rect((int)(source.Width * 0.03), top, (int)(source.Width * 0.94), Math.Min(Math.Max(bottomY - top, 120), source.Height - top));
     }
 }

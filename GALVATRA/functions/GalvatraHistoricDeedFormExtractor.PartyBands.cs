@@ -145,7 +145,7 @@ namespace GallaLor.functions
                 int nameBottom = appeared is not null && appeared.Y > top
                     ? appeared.Y - 15 // Stop before the appeared line so general-syntax names stay unambiguous.
                     : top + Math.Max(300, (int)Math.Round(source.Height * .14));
-                height = Math.Clamp(nameBottom - top, 150, source.Height - top);
+                height = Math.Min(Math.Max(nameBottom - top, 150), source.Height - top);
             }
             else if (appeared is not null)
             {

@@ -324,9 +324,9 @@ internal static class GalvatraLegalClauseEvidenceExtractor
         var pattern = string.IsNullOrWhiteSpace(lastName)
             ? @"(?is)dated\s+(?<date>" + MonthPattern +
               @"\s+\d{1,2}(?:st|nd|rd|th)?\s*,?\s*(?:17|18|19|20)\d{2}).{0,220}?Vol\.?\s*" +
-              book
+              book + @"\b"
             : @"(?is)to\s+[^\r\n]{0,80}\b" + Regex.Escape(lastName) + @"\b.{0,120}?dated\s+(?<date>" + MonthPattern +
-              @"\s+\d{1,2}(?:st|nd|rd|th)?\s*,?\s*(?:17|18|19|20)\d{2}).{0,220}?Vol\.?\s*" + book;
+              @"\s+\d{1,2}(?:st|nd|rd|th)?\s*,?\s*(?:17|18|19|20)\d{2}).{0,220}?Vol\.?\s*" + book + @"\b";
         var match = Regex.Match(allEvidence ?? string.Empty, pattern);
         return match.Success ? FindDate(match.Groups["date"].Value) : null;
     }

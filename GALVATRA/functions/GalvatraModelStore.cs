@@ -188,7 +188,14 @@ namespace GallaLor.functions
                 if (!Directory.Exists(previousDirectory))
                     return false;
 
-                ValidateInstalledVersion(previousDirectory);
+                try
+                {
+                    ValidateInstalledVersion(previousDirectory);
+                }
+                catch (InvalidDataException)
+                {
+                    return false;
+                }
             }
 
             string currentActive = state.ActiveVersion ?? string.Empty;

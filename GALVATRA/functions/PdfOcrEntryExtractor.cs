@@ -2705,10 +2705,9 @@ public sealed class PdfOcrEntryExtractor
 
         public int GetHashCode(string obj)
         {
-            var normalized = Normalize(obj);
-            return normalized.Length >= 24
-                ? normalized.Substring(0, 24).GetHashCode(StringComparison.OrdinalIgnoreCase)
-                : normalized.GetHashCode(StringComparison.OrdinalIgnoreCase);
+            // Equals also matches notes that contain or closely resemble each other, which no hash of the
+            // text can follow: every note shares one hash so that Distinct compares each pair with Equals.
+            return 0;
         }
 
         private static string Normalize(string value)

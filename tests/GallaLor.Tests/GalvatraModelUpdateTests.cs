@@ -95,6 +95,13 @@ public sealed class GalvatraModelUpdateTests : IDisposable
         var current = await InstallAsync(Package(Models));
         Assert.Equal((current, previous), State());
 
+        // No rollback to a version that has lost a model file.
+        var dateModel = Path.Combine(ModelRoot, "versions", previous, "models", "historic-v6-date", "medium.onnx");
+        File.Move(dateModel, dateModel + ".moved");
+        Assert.False(GalvatraModelStore.TryRollback(out _));
+        Assert.Equal((current, previous), State());
+        File.Move(dateModel + ".moved", dateModel);
+
         Assert.True(GalvatraModelStore.TryRollback(out var active));
         Assert.Equal((previous, previous), (active, GalvatraModelStore.ActiveVersion));
         Assert.Equal((previous, current), State());

@@ -1,3 +1,4 @@
+using System.Globalization;
 using System.Text.Json;
 using ClosedXML.Excel;
 using DocumentFormat.OpenXml.Packaging;
@@ -57,8 +58,15 @@ public class GalvatraOcrTests
     {
         var folder = TestEnvironment.NewFolder();
         var pdf = Path.Combine(folder, "deed.pdf");
-        DeedPdf.Write(pdf, DeedPdf.WarrantyDeed);
+        // A reserved royalty whose deed is cited by book and page only, beside a deed dated and recorded in a volume whose number starts alike.
+        DeedPdf.Write(pdf, [.. DeedPdf.WarrantyDeed[..3],
+            "SUBJECT HOWEVER to the 1/4 non-participating royalty interest reserved by Tom White in the deed to Mary Jones of record in Vol. 12, page 34 of the Deed Records of Harris County, Texas.",
+            DeedPdf.WarrantyDeed[3],
+            "The said land was conveyed to Mary Jones by Tom White by Warranty Deed dated May 2, 1890, recorded in Vol. 123, page 9 of the Deed Records of Harris County, Texas.",
+            .. DeedPdf.WarrantyDeed[4..]]);
         var output = Path.Combine(folder, "ocr");
+        // The date markers keep their slashes under a culture whose date separator is no slash.
+        CultureInfo.CurrentCulture = CultureInfo.GetCultureInfo("de-DE");
 
         var result = await new PdfOcrProcessor().ProcessAsync(pdf, output);
 
@@ -67,6 +75,8 @@ public class GalvatraOcrTests
         Assert.Equal(result.CombinedText, File.ReadAllText(Path.Combine(output, "ocr.txt")));
         Assert.StartsWith("===== PAGE 1 =====", result.CombinedText);
         Assert.Contains("That John Smith of the County of Harris", result.CombinedText);
+        Assert.Contains("GALVATRA CERT FILED DATE=1/10/1905", result.CombinedText);
+        Assert.Contains("GALVATRA NOTE SUBJECT HOWEVER=1/4 non-participating royalty interest reserved by Tom White in the referenced deed to Mary Jones, recorded in Vol. 12, page 34,", result.CombinedText);
         using var summary = JsonDocument.Parse(File.ReadAllText(Path.Combine(output, "ocr-summary.json")));
         Assert.Equal(1, summary.RootElement.GetProperty("pageCount").GetInt32());
         Assert.Equal(result.AverageConfidence, summary.RootElement.GetProperty("averageConfidence").GetDouble());
@@ -113,8 +123,9 @@ public class GalvatraTextRuleTests
             "COUNTY OF BRAZOS",
             "KNOW ALL MEN BY THESE PRESENTS: That I, Paul Brown, have granted, sold and conveyed",
             "unto the said Ann Brown all that land lying in Brazos County, Texas,",
-            "and I warrant and forever defend the same.",
+            "and I warrant and forever defend the same, subject to a prior oil and gas lease of record in Volume 9, Page 4.",
             "===== PAGE 1 DETAIL OCR =====",
+            "GALVATRA NOTE SUBJECT HOWEVER = to a prior oil and gas lease of record in Volume 9, Page 4",
             "GALVATRA EXECUTION DATE=6/1/1930",
             "GALVATRA CERT FILED DATE=6/3/1930",
             "GALVATRA CERT RECORDED DATE=6/4/1930"));
@@ -125,6 +136,7 @@ public class GalvatraTextRuleTests
         Assert.Equal(("Warranty Deed", "Paul Brown", "Ann Brown", "Brazos", "TX"), (e.InstrumentName, e.Grantor, e.Grantee, e.County, e.State));
         Assert.Equal(("20", "7", "OPR"), (e.Book, e.Page, e.RecordationType));
         Assert.Equal(("6/1/1930", "6/3/1930", "6/4/1930"), (e.InstrumentDate, extracted.FiledDate, e.RecordedDate));
+        Assert.Equal("SUBJECT HOWEVER: to a prior oil and gas lease of record in Volume 9, Page 4", e.AbstractorsNotes);
         Assert.Empty(extracted.Warnings);
 
         var unreadable = new PdfOcrEntryExtractor().Extract(Ocr("/in/scan.pdf", "===== PAGE 1 =====\nilli ~~ 4a", confidence: 41));
