@@ -140,7 +140,6 @@ namespace GallaLor
 
             try
             {
-                _isProcessing = true;
                 SetProcessingStatus();
                 browseButton.Enabled = false;
                 button2.Enabled = false;

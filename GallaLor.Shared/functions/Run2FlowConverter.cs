@@ -1017,7 +1017,7 @@ public sealed class Run2FlowConverter
         var landmanSize = CalculateBoxSize(landmanTextBoxText, LandmanBoxWidth, LandmanBoxMinHeight, BoxMaxHeight, compact: true);
         var box = AddTextBoxLateBound(worksheet, landmanTextBoxText, MainBoxLeft, top, LandmanBoxWidth, landmanSize.Height, BoxStyle.Landman);
 
-        var previousMain = allBoxes.Where(b => b.Left >= 295 && b.Left < BranchBoxRight).OrderByDescending(b => b.Top).FirstOrDefault();
+        var previousMain = mainBoxes.OrderByDescending(b => b.Top).FirstOrDefault();
         if (previousMain != null)
         {
             DrawLineLateBound(
